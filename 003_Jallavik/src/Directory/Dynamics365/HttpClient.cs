@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Jallavik.Directory.Dynamics365
+{
+    class DecompressionHandler : HttpClientHandler
+    {
+        public DecompressionHandler()
+        {
+            if (ReplicatorSettings.ProxyUse)
+            {
+                String[] bypassList = ReplicatorSettings.ProxyByP.Length > 0 ? ReplicatorSettings.ProxyByP.Split(';') : new String[0];
+                Proxy = new WebProxy
+                {
+                    Address = new Uri(ReplicatorSettings.ProxySvr),
+                    BypassProxyOnLocal = false,
+                    UseDefaultCredentials = false,
+                    BypassList = bypassList,
+                    Credentials = new NetworkCredential(ReplicatorSettings.ProxyUsr, ReplicatorSettings.ProxyPwd)
+                };
+                UseProxy = true;
+            }
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+        }
+    }
+
+
+    class Dynamics365HttpClient : HttpClient
+    {
+        public Dynamics365HttpClient(String PageSize) : base(new DecompressionHandler())
+        {
+            var headers = DefaultRequestHeaders;
+            headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            headers.Add("OData-MaxVersion", "4.0");
+            headers.Add("OData-Version", "4.0");
+            if (!ReplicatorSettings.IsFetchXml)
+            {
+                headers.Add("Prefer", "odata.maxpagesize=" + PageSize);
+            }
+            if (ReplicatorSettings.UseAnnotations())
+            {
+                headers.Add("Prefer", "odata.include-annotations=*");
+            }
+        }
+
+        public Boolean GetAsyncWait(String token, ref String sNextLink, out JArray jContacts)
+        {
+            DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token);
+            String sErrorMessage = String.Empty;
+            var myTask = GetAsync(sNextLink);
+            var myTaskReadAsString = myTask.Result.Content.ReadAsStringAsync();
+            myTaskReadAsString.Wait();
+            if (myTask.Result.StatusCode == HttpStatusCode.OK)
+            {
+                if (myTask.Result.Content.Headers.ContentType.MediaType == "application/json")
+                {
+                    jContacts = new JArray();
+                    JObject jObject = JsonConvert.DeserializeObject(myTaskReadAsString.Result) as JObject;
+                    foreach (var jToken in jObject["value"].ToArray())
+                    {
+                        jContacts.Add(jToken);
+                    }
+                    var jNextLink = jObject["@odata.nextLink"];
+                    if (jNextLink != null)
+                    {
+                        sNextLink = jNextLink.ToString();
+                    }
+                    else
+                    {
+                        sNextLink = String.Empty;
+                    }
+                    return true;
+                }
+                sErrorMessage = "Unhandled mediatype: " + myTask.Result.Content.Headers.ContentType.MediaType;
+            }
+            else
+            {
+                sErrorMessage = "Failed Request: " + Environment.NewLine + myTask.Result.RequestMessage.RequestUri?.ToString() + Environment.NewLine + Environment.NewLine + myTask.Result?.ToString();
+            }
+            throw new Exception(sErrorMessage);
+        }
+
+    }
+}
