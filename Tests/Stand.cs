@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>Where the stand-ins are: stubs/start.sh must have run (the README's test command does).</summary>
+    static class Stand
+    {
+        public static readonly string Dir = Environment.GetEnvironmentVariable("STUBS_DIR") ?? "/tmp/backend-stubs";
+
+        /// <summary>A stored settings file of the host stand-in.</summary>
+        public static string Settings(string name)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+            return File.ReadAllText(Path.Combine(dir, "stubs", "Host", "settings", name));
+        }
+    }
+}

@@ -1,0 +1,197 @@
+#!/usr/bin/env python3
+"""Stand-ins for the cloud services that the plug-ins call (not the real services; see README).
+
+One process, standard library only. Plain-http services listen on 127.0.0.1 at the ports in
+PORTS; the names that the code fixes (login.microsoftonline.com and the others in TLS_NAMES) are
+served over TLS on 127.0.0.1:443, chosen by the Host header. Every answer is computed from the
+data files in data/ and the request. A request in absolute form (http://host:port/path), as a
+forward proxy gets it, is answered by the service at that port.
+
+Usage: services.py CERTFILE KEYFILE WORKDIR   (WORKDIR holds the client certificate, client.pem)
+"""
+import base64
+import json
+import os
+import secrets
+import ssl
+import subprocess
+import sys
+import tempfile
+import threading
+import time
+import traceback
+import urllib.parse
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+DATA = os.path.join(HERE, "data")
+WORKDIR = tempfile.gettempdir()
+PORTS = {}        # port -> service function, filled by @service
+TLS_NAMES = {}    # host name -> service function
+TOKENS = {}       # bearer token -> expiry (epoch seconds)
+
+
+def load(name):
+    with open(os.path.join(DATA, name), encoding="utf-8") as f:
+        return json.load(f)
+
+
+def service(port=None, names=()):
+    def register(fn):
+        if port:
+            PORTS[port] = fn
+        for n in names:
+            TLS_NAMES[n] = fn
+        return fn
+    return register
+
+
+class Request:
+    def __init__(self, method, target, headers, body):
+        url = urllib.parse.urlsplit(target)
+        self.method, self.headers, self.body = method, headers, body
+        self.path = urllib.parse.unquote(url.path)
+        self.query = {k: v[0] for k, v in urllib.parse.parse_qs(url.query, keep_blank_values=True).items()}
+
+    def form(self):
+        return {k: v[0] for k, v in urllib.parse.parse_qs(self.body.decode(), keep_blank_values=True).items()}
+
+    def json(self):
+        return json.loads(self.body or b"null")
+
+    def bearer(self):
+        auth = self.headers.get("Authorization", "")
+        token = auth[7:] if auth[:7].lower() == "bearer " else None
+        return token is not None and TOKENS.get(token, 0) > time.time()
+
+
+def reply(status, body, content_type="application/json", headers=None):
+    if not isinstance(body, (bytes, str)):
+        body = json.dumps(body)
+    if isinstance(body, str):
+        body = body.encode()
+    return status, dict(headers or {}, **{"Content-Type": content_type}), body
+
+
+def issue_token(lifetime=3600):
+    token = "st-" + secrets.token_hex(24)
+    TOKENS[token] = time.time() + lifetime
+    return token
+
+
+# --- Microsoft identity platform: client-credentials token endpoint --------------------------
+
+def aad_error(status, error, code, text):
+    now = time.strftime("%Y-%m-%d %H:%M:%SZ", time.gmtime())
+    trace = secrets.token_hex(16)
+    return reply(status, {
+        "error": error,
+        "error_description": f"AADSTS{code}: {text}\r\nTrace ID: {trace}\r\nCorrelation ID: {trace}\r\nTimestamp: {now}",
+        "error_codes": [code], "timestamp": now, "trace_id": trace, "correlation_id": trace,
+        "error_uri": f"https://login.microsoftonline.com/error?code={code}"})
+
+
+def b64url(text):
+    return base64.urlsafe_b64decode(text + "=" * (-len(text) % 4))
+
+
+def assertion_ok(assertion, cert_file, client_id):
+    """The JWT's signature checks out against the certificate, and it names the client."""
+    try:
+        head, payload, sig = assertion.split(".")
+        header, claims = json.loads(b64url(head)), json.loads(b64url(payload))
+        if claims.get("iss") != client_id or claims.get("sub") != client_id or float(claims.get("exp", 0)) < time.time():
+            return False
+        with tempfile.TemporaryDirectory() as tmp:
+            pub, data, sigf = (os.path.join(tmp, n) for n in ("pub.pem", "data", "sig"))
+            subprocess.run(["openssl", "x509", "-in", os.path.join(WORKDIR, cert_file), "-pubkey", "-noout", "-out", pub], check=True)
+            open(data, "wb").write(f"{head}.{payload}".encode())
+            open(sigf, "wb").write(b64url(sig))
+            opts = ["-sigopt", "rsa_padding_mode:pss", "-sigopt", "rsa_pss_saltlen:auto"] if header.get("alg") == "PS256" else []
+            return subprocess.run(["openssl", "dgst", "-sha256", "-verify", pub, "-signature", sigf] + opts + [data],
+                                  capture_output=True).returncode == 0
+    except (ValueError, KeyError, OSError, subprocess.CalledProcessError):
+        return False
+
+
+@service(names=("login.microsoftonline.com",))
+def microsoft_login(req):
+    parts = req.path.strip("/").split("/")
+    if req.method != "POST" or parts[1:] != ["oauth2", "v2.0", "token"]:
+        return reply(404, {"error": "not_found"})
+    tenant, form = parts[0], req.form()
+    apps = [a for a in load("apps.json") if a["tenant"] == tenant]
+    if not apps:
+        return aad_error(400, "invalid_request", 90002, f"Tenant '{tenant}' not found.")
+    app = next((a for a in apps if a["client_id"] == form.get("client_id")), None)
+    if app is None:
+        return aad_error(400, "unauthorized_client", 700016,
+                         f"Application with identifier '{form.get('client_id')}' was not found in the directory '{tenant}'.")
+    if form.get("grant_type") != "client_credentials" or not form.get("scope", "").endswith("/.default"):
+        return aad_error(400, "invalid_scope", 70011, "The provided value for the input parameter 'scope' is not valid.")
+    if "client_assertion" in form:
+        if not app.get("certificate") or not assertion_ok(form["client_assertion"], app["certificate"], app["client_id"]):
+            return aad_error(401, "invalid_client", 700027, "Client assertion failed signature validation.")
+    elif form.get("client_secret") != app.get("secret"):
+        return aad_error(401, "invalid_client", 7000215, "Invalid client secret provided. Ensure the secret being sent "
+                         f"in the request is the client secret value, not the client secret ID, for a secret added to app '{app['client_id']}'.")
+    return reply(200, {"token_type": "Bearer", "expires_in": 3600, "ext_expires_in": 3600,
+                       "access_token": issue_token()})
+
+
+# --- serving ----------------------------------------------------------------------------------
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def handle_any(self):
+        length = int(self.headers.get("Content-Length") or 0)
+        body = self.rfile.read(length) if length else b""
+        target, fn = self.path, None
+        if target.startswith("http://") or target.startswith("https://"):
+            url = urllib.parse.urlsplit(target)
+            fn = PORTS.get(url.port) or TLS_NAMES.get(url.hostname)
+            target = urllib.parse.urlunsplit(("", "", url.path, url.query, ""))
+        elif isinstance(self.server, TlsServer):
+            fn = TLS_NAMES.get((self.headers.get("Host") or "").split(":")[0])
+        else:
+            fn = PORTS.get(self.server.server_address[1])
+        try:
+            status, headers, data = fn(Request(self.command, target, self.headers, body)) if fn else reply(404, {"error": "no such service"})
+        except Exception as ex:  # a fault in a stand-in shows as a 500 with its text
+            traceback.print_exc()
+            status, headers, data = reply(500, {"error": type(ex).__name__, "message": str(ex)})
+        self.send_response(status)
+        for k, v in headers.items():
+            self.send_header(k, v)
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    do_GET = do_POST = do_PUT = do_PATCH = do_DELETE = handle_any
+
+    def log_message(self, fmt, *args):
+        sys.stderr.write("%s %s\n" % (self.address_string(), fmt % args))
+
+
+class TlsServer(ThreadingHTTPServer):
+    daemon_threads = True
+
+
+def main():
+    global WORKDIR
+    cert, key, WORKDIR = sys.argv[1:4]
+    servers = [ThreadingHTTPServer(("127.0.0.1", port), Handler) for port in PORTS]
+    tls = TlsServer(("127.0.0.1", 443), Handler)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(cert, key)
+    tls.socket = context.wrap_socket(tls.socket, server_side=True)
+    for s in servers + [tls]:
+        s.daemon_threads = True
+        threading.Thread(target=s.serve_forever, daemon=True).start()
+    print("serving", sorted(PORTS), sorted(TLS_NAMES), flush=True)
+    threading.Event().wait()
+
+
+if __name__ == "__main__":
+    main()
