@@ -91,8 +91,9 @@ namespace Host
 
         static void Failed(object target, object result)
         {
-            if (false.Equals(result) || (result != null && result.GetType().IsEnum && result.ToString() != "eOK"))
-                Console.WriteLine($"  last error: {Driver.LastError(target)}");
+            string error = Driver.LastError(target);
+            if (!string.IsNullOrEmpty(error) && (false.Equals(result) || (result != null && result.GetType().IsEnum && result.ToString() != "eOK")))
+                Console.WriteLine($"  last error: {error}");
         }
 
         static string Show(object value)

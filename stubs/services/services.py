@@ -10,6 +10,8 @@ forward proxy gets it, is answered by the service at that port.
 Usage: services.py CERTFILE KEYFILE WORKDIR   (WORKDIR holds the client certificate, client.pem)
 """
 import base64
+import hashlib
+import hmac
 import json
 import os
 import secrets
@@ -49,7 +51,7 @@ def service(port=None, names=()):
 class Request:
     def __init__(self, method, target, headers, body):
         url = urllib.parse.urlsplit(target)
-        self.method, self.headers, self.body = method, headers, body
+        self.method, self.headers, self.body, self.target = method, headers, body, target
         self.path = urllib.parse.unquote(url.path)
         self.query = {k: v[0] for k, v in urllib.parse.parse_qs(url.query, keep_blank_values=True).items()}
 
@@ -137,6 +139,54 @@ def microsoft_login(req):
                          f"in the request is the client secret value, not the client secret ID, for a secret added to app '{app['client_id']}'.")
     return reply(200, {"token_type": "Bearer", "expires_in": 3600, "ext_expires_in": 3600,
                        "access_token": issue_token()})
+
+
+# --- NFON portal API ---------------------------------------------------------------------------
+
+def nfon_signature(secret, req):
+    values = [req.method, req.headers.get("Content-MD5", ""), req.headers.get("Content-Type", ""),
+              req.headers.get("x-nfon-date", ""), req.target]
+    message = "\n".join(v for v in values if v)
+    return base64.b64encode(hmac.new(secret.encode(), message.encode(), hashlib.sha1).digest()).decode()
+
+
+def nfon_page(req, base, items, to_item):
+    offset, size = int(req.query.get("_offset", 0)), int(req.query.get("_pagesize", 100))
+    links = [{"rel": "self", "href": req.target}]
+    if offset + size < len(items):
+        links.append({"rel": "next", "href": f"{base}?_offset={offset + size}&_pagesize={size}"})
+    return reply(200, {"href": req.target, "offset": offset, "total": len(items), "size": size,
+                       "links": links, "items": [to_item(i) for i in items[offset:offset + size]]})
+
+
+def nfon_item(href, fields):
+    return {"href": href, "links": [{"rel": "self", "href": href}],
+            "data": [{"name": k, "value": v} for k, v in fields.items()]}
+
+
+@service(port=8101)
+def nfon(req):
+    customers = load("nfon.json")
+    key, _, signature = req.headers.get("Authorization", "").partition("NFON-API ")[2].partition(":")
+    customer_no = next((k for k, c in customers.items() if c["apiKey"] == key), None)
+    if customer_no is None:
+        return reply(401, {"title": "Unauthorized", "detail": "unknown API key"})
+    customer = customers[customer_no]
+    if signature != nfon_signature(customer["apiSecret"], req):
+        return reply(403, {"title": "Forbidden", "detail": "signature mismatch"})
+    parts = req.path.strip("/").split("/")
+    if parts[:2] != ["api", "customers"] or len(parts) < 3 or parts[2] != customer_no:
+        return reply(404, {"title": "Not Found"})
+    base = f"/api/customers/{customer_no}"
+    if len(parts) == 3:
+        return reply(200, nfon_item(base, {"customerNumber": customer_no, "name": customer["name"]}))
+    if parts[3:] == ["phone-books"]:
+        return nfon_page(req, base + "/phone-books", customer["phoneBook"],
+                         lambda e: nfon_item(f"{base}/phone-books/{e['phonebookEntryId']}", e))
+    if parts[3:] == ["targets", "phone-extensions"]:
+        return nfon_page(req, base + "/targets/phone-extensions", customer["extensions"],
+                         lambda e: nfon_item(f"{base}/targets/phone-extensions/{e['extensionNumber']}", e))
+    return reply(404, {"title": "Not Found"})
 
 
 # --- serving ----------------------------------------------------------------------------------
