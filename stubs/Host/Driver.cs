@@ -109,13 +109,15 @@ namespace Host
             return code;
         }
 
-        /// <summary>A named property of a contact, else GetFieldValue(name).</summary>
+        /// <summary>A named property of a contact where it answers, else GetFieldValue(name).</summary>
         public static string Field(object contact, string name)
         {
-            var iface = contact.GetType().GetInterfaces().FirstOrDefault(i => i.Name == "IECOMContact");
-            if (iface?.GetProperty(name) != null)
-                return (string)iface.GetProperty(name).GetValue(contact);
-            return (string)iface.GetMethod("GetFieldValue").Invoke(contact, new object[] { name });
+            var iface = contact.GetType().GetInterfaces().First(i => i.Name == "IECOMContact");
+            string value = null;
+            try { value = (string)iface.GetProperty(name)?.GetValue(contact); }
+            catch (TargetInvocationException) { }
+            try { return value ?? (string)iface.GetMethod("GetFieldValue").Invoke(contact, new object[] { name }); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
         public static byte[] Binary(object contact, string name)

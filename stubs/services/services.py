@@ -189,6 +189,43 @@ def nfon(req):
     return reply(404, {"title": "Not Found"})
 
 
+# --- Domino REST API ---------------------------------------------------------------------------
+
+@service(port=8102)
+def domino(req):
+    data = load("domino.json")
+    path = req.path.rstrip("/")
+    if not path.startswith("/api/"):
+        return reply(404, {"status": 404, "message": "Not found"})
+    path = path[4:]
+    if req.method == "POST" and path == "/auth":
+        body = req.json() or {}
+        if data["users"].get(body.get("username")) != body.get("password") or body.get("password") is None:
+            return reply(401, {"status": 401, "message": "Invalid credentials", "errorId": 401})
+        return reply(200, {"bearer": issue_token(7200), "expSeconds": 7200, "leeway": 5, "claims": {"sub": body["username"]}})
+    if not req.bearer():
+        return reply(401, {"status": 401, "message": "Token is not valid", "errorId": 401})
+    if req.method == "POST" and path == "/auth/logout":
+        TOKENS.pop(req.headers["Authorization"][7:], None)
+        return reply(200, {"status": "Logout successful"})
+    if path == "/scopes":
+        return reply(200, data["scopes"])
+    views = data["views"].get(req.query.get("dataSource"))
+    if views is None:
+        return reply(404, {"status": 404, "message": f"Scope '{req.query.get('dataSource')}' not found"})
+    if path == "/lists":
+        wanted = [v for v in views if req.query.get("filter") in (None, v["title"])]
+        with_columns = req.query.get("columns") == "true"
+        return reply(200, [dict({"title": v["title"], "type": "View"}, **({"columns": v["columns"]} if with_columns else {}))
+                           for v in wanted])
+    view = next((v for v in views if path == "/lists/" + v["title"]), None)
+    if view is None:
+        return reply(404, {"status": 404, "message": "List not found"})
+    start, count = int(req.query.get("start", 0)), int(req.query.get("count", 100))
+    records = [dict(r, **{"@index": str(i + 1)}) for i, r in enumerate(view["records"])]
+    return reply(200, records[start:start + count], headers={"X-totalcount": str(len(records))})
+
+
 # --- serving ----------------------------------------------------------------------------------
 
 class Handler(BaseHTTPRequestHandler):
