@@ -24,10 +24,15 @@ namespace Tests
         {
             // Mono's store keeps the private key apart from the certificate: certmgr puts it there
             string pfx = System.IO.Path.Combine(Stand.Dir, "client.pfx");
-            System.Diagnostics.Process.Start("certmgr", $"-importKey -c -p \"\" My {pfx}").WaitForExit();
+            var certmgr = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("certmgr", $"-importKey -c -p \"\" My {pfx}")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            string imported = certmgr.StandardOutput.ReadToEnd();
+            certmgr.WaitForExit();
+            Assert.Contains("1 keys(s) imported", imported);
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
+                store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, "GraphTokenTest", false));
                 store.Add(new X509Certificate2(new X509Certificate2(pfx, "").RawData));
             }
             string settings = Stand.Settings("graphtoken-cert.json");

@@ -226,6 +226,71 @@ def domino(req):
     return reply(200, records[start:start + count], headers={"X-totalcount": str(len(records))})
 
 
+# --- Microsoft Graph --------------------------------------------------------------------------
+
+GRAPH_PAGE = 3   # page size where the request names no $top (the service chooses it)
+
+
+def graph_error(status, code, message):
+    return reply(status, {"error": {"code": code, "message": message,
+                                    "innerError": {"date": time.strftime("%Y-%m-%dT%H:%M:%S"), "request-id": secrets.token_hex(8)}}})
+
+
+def graph_select(item, select):
+    item = {k: v for k, v in item.items() if not k.startswith("_")}
+    if select:
+        names = set(select.split(",")) | {"id"}
+        item = {k: v for k, v in item.items() if k in names}
+    return item
+
+
+def graph_page(req, context, items):
+    # one page of items by $top (or the service's page size) and $skiptoken, with a next link
+    top = int("".join(c for c in req.query.get("$top", "") if c.isdigit()) or GRAPH_PAGE)
+    skip = int(req.query.get("$skiptoken", 0))
+    base = f"http://{req.headers.get('Host')}"
+    page = {"@odata.context": f"{base}/{req.path.split('/')[1]}/$metadata#{context}",
+            "value": [graph_select(i, req.query.get("$select")) for i in items[skip:skip + top]]}
+    if skip + top < len(items):
+        query = dict(req.query, **{"$skiptoken": str(skip + top)})
+        page["@odata.nextLink"] = f"{base}{req.path}?{urllib.parse.urlencode(query, safe='$,()')}"
+    return reply(200, page)
+
+
+def graph_user(data, key):
+    return next((u for u in data["users"] if key.lower() in (u["id"], u["mail"].lower(), u["userPrincipalName"].lower())), None)
+
+
+@service(port=8103)
+def graph(req):
+    parts = req.path.strip("/").split("/")
+    if len(parts) < 2 or parts[0] not in ("v1.0", "beta"):
+        return graph_error(400, "BadRequest", "Invalid version.")
+    if parts[1:] == ["$metadata"]:
+        with open(os.path.join(DATA, "graph-metadata.xml"), "rb") as f:
+            return reply(200, f.read(), "application/xml")
+    if not req.bearer():
+        return graph_error(401, "InvalidAuthenticationToken", "Access token validation failure. Invalid audience.")
+    data = load("graph.json")
+    if parts[1:] == ["users"]:
+        users = data["users"]
+        wanted = {"accountEnabled eq true": True, "accountEnabled eq false": False}.get(req.query.get("$filter"))
+        if wanted is not None:
+            users = [u for u in users if u["accountEnabled"] == wanted]
+        return graph_page(req, "users", users)
+    if len(parts) < 4 or parts[1] != "users":
+        return graph_error(400, "BadRequest", f"Resource not found for the segment '{parts[-1]}'.")
+    user = graph_user(data, parts[2])
+    if user is None:
+        return graph_error(404, "Request_ResourceNotFound", f"Resource '{parts[2]}' does not exist or one of its queried reference-property objects are not present.")
+    rest, context = parts[3:], f"users('{parts[2]}')"
+    if rest == ["oauth2PermissionGrants"]:
+        return reply(200, {"@odata.context": f"$metadata#oauth2PermissionGrants", "value": user.get("_grants", [])})
+    if rest == ["contactFolders"]:
+        return graph_page(req, context + "/contactFolders", user.get("_folders", []))
+    return graph_error(400, "BadRequest", f"Resource not found for the segment '{parts[-1]}'.")
+
+
 # --- serving ----------------------------------------------------------------------------------
 
 class Handler(BaseHTTPRequestHandler):

@@ -128,6 +128,8 @@ namespace Jallavik.Directory.GraphConfigLib
                 xmlreader.DtdProcessing = DtdProcessing.Ignore;
                 xmlreader.XmlResolver = null;
                 XElement root = XElement.Load(xmlreader);
+                // closing the reader closes the response, which frees the connection for later calls
+                xmlreader.Close();
 
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlreader.NameTable);
                 nsmgr.AddNamespace("graph", "http://docs.oasis-open.org/odata/ns/edm");
