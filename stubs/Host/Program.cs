@@ -57,7 +57,7 @@ namespace Host
                     object code = Driver.Contacts(target, c =>
                     {
                         var parts = step.Skip(1).Select(f => f.StartsWith("bin:")
-                            ? $"{f.Substring(4)}: {Driver.Binary(c, f.Substring(4))?.Length.ToString() ?? "none"} bytes"
+                            ? $"{f.Substring(4)}: " + (Driver.Binary(c, f.Substring(4)) is byte[] b ? $"{b.Length} bytes" : "none")
                             : $"{f}={Show(Driver.Field(c, f))}");
                         Console.WriteLine($"contact {n++}: " + string.Join(" | ", parts));
                     });

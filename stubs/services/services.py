@@ -14,6 +14,7 @@ import hashlib
 import hmac
 import json
 import os
+import re
 import secrets
 import ssl
 import subprocess
@@ -237,6 +238,7 @@ def graph_error(status, code, message):
 
 
 def graph_select(item, select):
+    # $select keeps the named properties and id; names the type lacks are passed over
     item = {k: v for k, v in item.items() if not k.startswith("_")}
     if select:
         names = set(select.split(",")) | {"id"}
@@ -246,7 +248,10 @@ def graph_select(item, select):
 
 def graph_page(req, context, items):
     # one page of items by $top (or the service's page size) and $skiptoken, with a next link
-    top = int("".join(c for c in req.query.get("$top", "") if c.isdigit()) or GRAPH_PAGE)
+    top = req.query.get("$top", str(GRAPH_PAGE))
+    if not top.isdigit():
+        return graph_error(400, "BadRequest", f"Invalid $top query option value '{top}'.")
+    top = int(top)
     skip = int(req.query.get("$skiptoken", 0))
     base = f"http://{req.headers.get('Host')}"
     page = {"@odata.context": f"{base}/{req.path.split('/')[1]}/$metadata#{context}",
@@ -261,6 +266,28 @@ def graph_user(data, key):
     return next((u for u in data["users"] if key.lower() in (u["id"], u["mail"].lower(), u["userPrincipalName"].lower())), None)
 
 
+def graph_folders(folders):
+    for f in folders:
+        yield f
+        yield from graph_folders(f["_children"])
+
+
+PHOTO_URL = re.compile(r"^/users\('([^']*)'\)(?:/contactFolders\('[^']*'\))?/contacts/([^/]+)/photo/\$value$")
+
+
+def graph_photo(data, request):
+    # one $batch sub-request for a contact's photo: 200 with the base64 body, or 404
+    match = PHOTO_URL.match(request.get("url", ""))
+    if request.get("method") != "GET" or not match:
+        return {"id": request.get("id"), "status": 400, "body": {"error": {"code": "BadRequest", "message": "Invalid request URL."}}}
+    user = graph_user(data, match.group(1)) or {}
+    contacts = user.get("_contacts", []) + [c for f in graph_folders(user.get("_folders", [])) for c in f["_contacts"]]
+    contact = next((c for c in contacts if c["id"] == match.group(2)), None)
+    if contact is None or "_photo" not in contact:
+        return {"id": request["id"], "status": 404, "body": {"error": {"code": "ErrorItemNotFound", "message": "The photo wasn't found."}}}
+    return {"id": request["id"], "status": 200, "headers": {"Content-Type": "image/jpeg"}, "body": contact["_photo"]}
+
+
 @service(port=8103)
 def graph(req):
     parts = req.path.strip("/").split("/")
@@ -272,6 +299,11 @@ def graph(req):
     if not req.bearer():
         return graph_error(401, "InvalidAuthenticationToken", "Access token validation failure. Invalid audience.")
     data = load("graph.json")
+    if parts[1:] == ["$batch"] and req.method == "POST":
+        requests = req.json()["requests"]
+        if len(requests) > 20:
+            return graph_error(400, "BadRequest", "Maximum number of requests in a batch is 20.")
+        return reply(200, {"responses": [graph_photo(data, r) for r in requests]})
     if parts[1:] == ["users"]:
         users = data["users"]
         wanted = {"accountEnabled eq true": True, "accountEnabled eq false": False}.get(req.query.get("$filter"))
@@ -288,6 +320,14 @@ def graph(req):
         return reply(200, {"@odata.context": f"$metadata#oauth2PermissionGrants", "value": user.get("_grants", [])})
     if rest == ["contactFolders"]:
         return graph_page(req, context + "/contactFolders", user.get("_folders", []))
+    if rest == ["contacts"]:
+        return graph_page(req, context + "/contacts", user.get("_contacts", []))
+    if len(rest) == 3 and rest[0] == "contactFolders" and rest[2] in ("childFolders", "contacts"):
+        folder = next((f for f in graph_folders(user.get("_folders", [])) if f["id"] == rest[1]), None)
+        if folder is None:
+            return graph_error(404, "ErrorItemNotFound", "The specified object was not found in the store.")
+        items = folder["_children"] if rest[2] == "childFolders" else folder["_contacts"]
+        return graph_page(req, f"{context}/contactFolders('{rest[1]}')/{rest[2]}", items)
     return graph_error(400, "BadRequest", f"Resource not found for the segment '{parts[-1]}'.")
 
 

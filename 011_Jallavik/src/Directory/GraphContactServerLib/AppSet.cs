@@ -11,10 +11,10 @@ namespace Jallavik.Directory.GraphContactServerLib
     using System.Xml.Linq;
     using System.Xml.XPath;
 
-    public sealed class AppSet
+    public sealed class AppSetSrv
     {
         #region Properties
-        static public AppSet Instance { get; private set; }
+        static public AppSetSrv Instance { get; private set; }
         internal const string EREPLICATOR_PASSWORD_PHRASE = "PASSWORD_PHRASE_PLACEHOLDER";
         public int PageSize { get; private set; }
         public int PhotoWait { get; private set; }
@@ -32,18 +32,25 @@ namespace Jallavik.Directory.GraphContactServerLib
         public bool SelectUsers { get; private set; }
 		public List<KeyValuePair<string, string>> Folders { get; set; }
 		public List<string> Schema { get; private set; } 
+        public eFilterStatus FilterStatus { get; private set; }
+        // set by SetProxy
+        public bool ProxyUse { get; set; }
+        public string ProxySvr { get; set; }
+        public string ProxyByP { get; set; }
+        public string ProxyUsr { get; set; }
+        public string ProxyPwd { get; set; }
         #endregion Properties
 
         /// <summary>
         /// Creates the single shared instance before first use; the private constructor stops any
         /// other instance, so callers must run Init on Instance before reading settings.
         /// </summary>
-        static AppSet()
+        static AppSetSrv()
         {
-            AppSet.Instance = new AppSet();
+            AppSetSrv.Instance = new AppSetSrv();
         }
 
-        private AppSet()
+        private AppSetSrv()
         {}
 
         public bool Init(string xmlSettings)
@@ -63,7 +70,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             // including an empty one, is used as given.
             if (!string.IsNullOrEmpty(secret) && secret[0] == '$')
             {
-                this.ClientSecret = ECryptoManager.DecryptString(secret, AppSet.EREPLICATOR_PASSWORD_PHRASE);
+                this.ClientSecret = ECryptoManager.DecryptString(secret, AppSetSrv.EREPLICATOR_PASSWORD_PHRASE);
             }
             else
             {
@@ -78,6 +85,11 @@ namespace Jallavik.Directory.GraphContactServerLib
             this.SelectUsers = oSelect != null && oSelect.Value == "1";
 
             this.Recurse = oSettings.XPathSelectElement("//Recurse").Value == "1";
+
+            // FilterStatus is optional (a name or number of eFilterStatus); without it no filter applies.
+            eFilterStatus filterStatus;
+            XElement oFilter = oSettings.XPathSelectElement("//FilterStatus");
+            this.FilterStatus = oFilter != null && Enum.TryParse(oFilter.Value, out filterStatus) ? filterStatus : eFilterStatus.NoFilter;
 
             // With SelectUsers on, photos are always off and PhotoUse is not read.
             if (SelectUsers)
@@ -161,7 +173,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             // only matching properties are left out of the listing.
             string[] exclude = new string[] { "Instance", "ClientSecret", "CertificateName", "AppToken", "Folders" };
             string s = "Properties: " + Environment.NewLine;
-            PropertyInfo[] props = typeof(AppSet).GetProperties();
+            PropertyInfo[] props = typeof(AppSetSrv).GetProperties();
             foreach (var p in props)
             {
                 if (!exclude.Contains(p.Name))

@@ -94,7 +94,12 @@ namespace Jallavik.Directory.GraphContactServerLib
         };
 
         string atoken = string.Empty;
-        token.GetToken(ojson.ToString(), ref atoken);
+        // Without a token nothing can be read: the open fails with the token's error
+        if (!token.GetToken(ojson.ToString(), out atoken))
+        {
+          token.GetLastError(out _LastError);
+          return E_RESULT_CODES.eFAILED;
+        }
 
         // Store token
         AppSetSrv.Instance.AppToken = atoken;
@@ -208,6 +213,14 @@ namespace Jallavik.Directory.GraphContactServerLib
       return E_RESULT_CODES.eFAILED;
 
     } // end GetContactNext
+
+    /// <summary>
+    /// Contacts are read in order only
+    /// </summary>
+    public E_RESULT_CODES GetContactAt(int nIndex, out IECOMContact ppContact)
+    {
+      throw new NotImplementedException();
+    }
 
     public void GetLastError(out string strError)
     {

@@ -1,4 +1,3 @@
-using Jallavik.Directory.GraphTokenLib.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -215,9 +214,9 @@ namespace Jallavik.Directory.GraphContactServerLib
                 {
                     // Each schema entry becomes a $select field, with objectID listed first. For
                     // example, Schema ["mail","surname"] appends
-                    // "?&$select=objectID,mail,surname".
+                    // "?&$select=objectID,mail,surname", or "&$select=..." after the $top query.
                     if (idx == 0)
-                        webApiUrl += "?&$select=objectID,";
+                        webApiUrl += (webApiUrl.Contains("?") ? "&" : "?&") + "$select=objectID,";
                     else
                         webApiUrl += ",";
                     webApiUrl += AppSetSrv.Instance.Schema[idx];
@@ -226,9 +225,9 @@ namespace Jallavik.Directory.GraphContactServerLib
             if (AppSetSrv.Instance.SelectUsers == true)
             {
                 if (AppSetSrv.Instance.FilterStatus == eFilterStatus.Enabled)
-                    webApiUrl += "&$filter=accountEnabled eq true";
+                    webApiUrl += (webApiUrl.Contains("?") ? "&" : "?") + "$filter=accountEnabled eq true";
                 if (AppSetSrv.Instance.FilterStatus == eFilterStatus.Disabled)
-                    webApiUrl += "&$filter=accountEnabled eq false";
+                    webApiUrl += (webApiUrl.Contains("?") ? "&" : "?") + "$filter=accountEnabled eq false";
             }
             // Blocks until the response and all photo batches for this page have been processed.
             var task = Call(webApiUrl, this);

@@ -1,4 +1,3 @@
-using Jallavik.Directory.GraphTokenLib.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
