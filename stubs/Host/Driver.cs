@@ -68,8 +68,11 @@ namespace Host
         public static void Set(object target, string name, string value)
         {
             var prop = Surface(target.GetType()).Select(t => t.GetProperty(name)).First(p => p != null);
-            prop.SetValue(target, Convert(value, prop.PropertyType));
+            try { prop.SetValue(target, Convert(value, prop.PropertyType)); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
+
+        public static bool HasProperty(object target, string name) => Surface(target.GetType()).Any(t => t.GetProperty(name) != null);
 
         public static object Get(object target, string name)
         {

@@ -1,7 +1,8 @@
 // Stand-in for the directory host program (see Driver.cs). Usage:
 //   Host.exe <ProgId or class name> step [-- step ...]
 // A step is one of:
-//   Name=value                 set a property
+//   Name=value                 set a property (value: text or @file)
+//   Name                       print a property
 //   Method arg ...             call a method; an arg is text, @file (the file's text), "out" for
 //                              an out argument (picks the overload), or "callback" (the host's sink)
 //   contacts name ...          walk the contacts and print, for each, the named properties or
@@ -48,9 +49,11 @@ namespace Host
                 if (name.Contains("=") && step.Count == 1)
                 {
                     string[] kv = name.Split(new[] { '=' }, 2);
-                    Driver.Set(target, kv[0], kv[1]);
+                    Driver.Set(target, kv[0], kv[1].StartsWith("@") ? File.ReadAllText(kv[1].Substring(1)) : kv[1]);
                     Console.WriteLine($"{kv[0]} = {kv[1]}");
                 }
+                else if (step.Count == 1 && Driver.HasProperty(target, name))
+                    Console.WriteLine($"{name}: {Show(Driver.Get(target, name))}");
                 else if (name == "contacts")
                 {
                     int n = 0;

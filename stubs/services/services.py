@@ -331,6 +331,32 @@ def graph(req):
     return graph_error(400, "BadRequest", f"Resource not found for the segment '{parts[-1]}'.")
 
 
+# --- Business Central --------------------------------------------------------------------------
+
+def bc_error(status, code, message):
+    return reply(status, {"error": {"code": code, "message": message}})
+
+
+@service(port=8104)
+def business_central(req):
+    if not req.bearer():
+        return bc_error(401, "Authentication_InvalidCredentials", "The server has rejected the client credentials.")
+    data = load("bc.json")
+    parts = req.path.strip("/").split("/")
+    if parts == ["admin", "v2.10", "applications", "businesscentral", "environments"]:
+        return reply(200, {"value": data["environments"]})
+    # /{platform}/{tenant}/{environment}/api/{version}/companies or /$metadata
+    if len(parts) == 6 and parts[3] == "api" and parts[5] in ("companies", "$metadata"):
+        companies = data["companies"].get(parts[2])
+        if companies is None:
+            return bc_error(404, "NoEnvironment", f"Environment '{parts[2]}' does not exist.")
+        if parts[5] == "companies":
+            return reply(200, {"@odata.context": f"{req.path}/$metadata#companies", "value": companies})
+        with open(os.path.join(DATA, "bc-metadata.xml"), "rb") as f:
+            return reply(200, f.read(), "application/xml")
+    return bc_error(404, "BadRequest_NotFound", f"The request URL '{req.path}' is not valid.")
+
+
 # --- serving ----------------------------------------------------------------------------------
 
 class Handler(BaseHTTPRequestHandler):
