@@ -13,13 +13,13 @@ namespace Tests
         static object Open(string settings, string expected = "eOK")
         {
             object server = Driver.Create("Jallavik.Directory.Domino.Replicate");
-            Assert.Equal(expected, Driver.Call(server, "OpenSourceDatabase", settings, "").ToString());
+            Assert.Equal(expected, Driver.Name(Driver.Call(server, "OpenSourceDatabase", settings, "")));
             return server;
         }
 
         static string At(object server, int index, string field, string expected = "eOK")
         {
-            Assert.Equal(expected, Driver.Call(server, "GetContactAt", new object[] { index.ToString() }, out var all).ToString());
+            Assert.Equal(expected, Driver.Name(Driver.Call(server, "GetContactAt", new object[] { index.ToString() }, out var all)));
             return all[1] == null ? null : Driver.Field(all[1], field);
         }
 
@@ -28,9 +28,9 @@ namespace Tests
         {
             object server = Open(Stand.Settings("domino.xml"));
             var names = new List<string>();
-            Assert.Equal("eFALSE", Driver.Contacts(server, c => names.Add(Driver.Field(c, "@index") + " " + Driver.Field(c, "LastName"))).ToString());
+            Assert.Equal("eFALSE", Driver.Name(Driver.Contacts(server, c => names.Add(Driver.Field(c, "@index") + " " + Driver.Field(c, "LastName")))));
             Assert.Equal(new[] { "1 Hopper", "2 Turing", "3 Lamarr", "4 Knuth", "5 Liskov" }, names);
-            Assert.Equal("eOK", Driver.Call(server, "CloseSourceDatabase").ToString());
+            Assert.Equal("eOK", Driver.Name(Driver.Call(server, "CloseSourceDatabase")));
         }
 
         [Fact]

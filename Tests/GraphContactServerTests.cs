@@ -9,16 +9,16 @@ namespace Tests
         static List<string> Walk(string settings, params string[] fields)
         {
             object server = Driver.Create("Jallavik.Directory.GraphContactServer");
-            Assert.Equal("eOK", Driver.Call(server, "OpenSourceDatabase", settings, "").ToString());
+            Assert.Equal("eOK", Driver.Name(Driver.Call(server, "OpenSourceDatabase", settings, "")));
             var seen = new List<string>();
-            Assert.Equal("eFALSE", Driver.Contacts(server, c =>
+            Assert.Equal("eFALSE", Driver.Name(Driver.Contacts(server, c =>
             {
                 var values = new List<string>();
                 foreach (string f in fields)
                     values.Add(f == "jpegPhoto" ? (Driver.Binary(c, f) is byte[] b ? $"PNG:{b[1] == 'P' && b[2] == 'N'}" : "none") : Driver.Field(c, f));
                 seen.Add(string.Join(" ", values));
-            }).ToString());
-            Assert.Equal("eOK", Driver.Call(server, "CloseSourceDatabase").ToString());
+            })));
+            Assert.Equal("eOK", Driver.Name(Driver.Call(server, "CloseSourceDatabase")));
             return seen;
         }
 
@@ -55,7 +55,7 @@ namespace Tests
         public void RefusedSecretFailsTheOpenWithTheRefusal()
         {
             object server = Driver.Create("Jallavik.Directory.GraphContactServer");
-            Assert.Equal("eFAILED", Driver.Call(server, "OpenSourceDatabase", Stand.Settings("graphcontacts.xml").Replace("stand-in-secret-1", "wrong"), "").ToString());
+            Assert.Equal("eFAILED", Driver.Name(Driver.Call(server, "OpenSourceDatabase", Stand.Settings("graphcontacts.xml").Replace("stand-in-secret-1", "wrong"), "")));
             Assert.Contains("AADSTS7000215", Driver.LastError(server));
         }
     }

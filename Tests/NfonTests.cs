@@ -16,9 +16,9 @@ namespace Tests
         static List<string> Walk(string settings, string field = "DisplayName")
         {
             object server = Driver.Create("NfonReplicator.NfonContactSrv");
-            Assert.Equal("eOK", Driver.Call(server, "OpenSourceDatabase", settings, "").ToString());
+            Assert.Equal("eOK", Driver.Name(Driver.Call(server, "OpenSourceDatabase", settings, "")));
             var names = new List<string>();
-            Assert.Equal("eFALSE", Driver.Contacts(server, c => names.Add(Driver.Field(c, field))).ToString());
+            Assert.Equal("eFALSE", Driver.Name(Driver.Contacts(server, c => names.Add(Driver.Field(c, field)))));
             return names;
         }
 

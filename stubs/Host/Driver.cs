@@ -98,13 +98,19 @@ namespace Host
         }
 
         /// <summary>
+        /// A result code's name: the first declared of the names that share its value.
+        /// </summary>
+        public static string Name(object code) =>
+            code.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).First(f => f.GetValue(null).Equals(code)).Name;
+
+        /// <summary>
         /// Walks GetContactFirst/GetContactNext; each contact goes to visit. Returns the code that
         /// ended the walk.
         /// </summary>
         public static object Contacts(object server, Action<object> visit)
         {
             object code = Call(server, "GetContactFirst", new object[0], out var all);
-            while (code.ToString() == "eOK")
+            while (System.Convert.ToInt32(code) == 0)
             {
                 visit(all[0]);
                 code = Call(server, "GetContactNext", new object[0], out all);

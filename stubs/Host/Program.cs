@@ -64,7 +64,7 @@ namespace Host
                             : $"{f}={Show(Driver.Field(c, f))}");
                         Console.WriteLine($"contact {n++}: " + string.Join(" | ", parts));
                     });
-                    Console.WriteLine($"contacts: {n}, ended with {code}");
+                    Console.WriteLine($"contacts: {n}, ended with {Driver.Name(code)}");
                     Failed(target, code);
                 }
                 else
@@ -95,7 +95,7 @@ namespace Host
         static void Failed(object target, object result)
         {
             string error = Driver.LastError(target);
-            if (!string.IsNullOrEmpty(error) && (false.Equals(result) || (result != null && result.GetType().IsEnum && result.ToString() != "eOK")))
+            if (!string.IsNullOrEmpty(error) && (false.Equals(result) || (result != null && result.GetType().IsEnum && System.Convert.ToInt32(result) != 0)))
                 Console.WriteLine($"  last error: {error}");
         }
 
@@ -103,6 +103,7 @@ namespace Host
         {
             if (value is string[] a) return "[" + string.Join(", ", a) + "]";
             if (value is byte[] b) return $"{b.Length} bytes";
+            if (value is Enum) return Driver.Name(value);
             return value?.ToString() ?? "(null)";
         }
     }

@@ -24,6 +24,7 @@ import threading
 import time
 import traceback
 import urllib.parse
+import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -355,6 +356,53 @@ def business_central(req):
         with open(os.path.join(DATA, "bc-metadata.xml"), "rb") as f:
             return reply(200, f.read(), "application/xml")
     return bc_error(404, "BadRequest_NotFound", f"The request URL '{req.path}' is not valid.")
+
+
+# --- Dynamics 365 Web API ------------------------------------------------------------------------
+
+def d365_record(data, record, photo, annotations, attributes=None):
+    out = {k: v for k, v in record.items() if not k.startswith("_") and (attributes is None or k in attributes or k.endswith("id"))}
+    if photo and "_photo" in record:
+        out["entityimage"] = record["_photo"]
+    if annotations:
+        for field, labels in data["optionsets"].items():
+            if field in out:
+                out[field + "@OData.Community.Display.V1.FormattedValue"] = labels[str(out[field])]
+    return out
+
+
+@service(port=8105)
+def dynamics365(req):
+    if not req.bearer():
+        return reply(401, {"error": {"code": "0x80072560", "message": "The user is not a member of the organization."}})
+    parts = req.path.strip("/").split("/")
+    data = load("d365.json")
+    records = data["entities"].get(parts[3]) if len(parts) == 4 and parts[:2] == ["api", "data"] else None
+    if records is None:
+        return reply(404, {"error": {"code": "0x80060888", "message": f"Resource not found for the segment '{parts[-1]}'."}})
+    prefer = ",".join(req.headers.get_all("Prefer") or [])
+    annotations = "odata.include-annotations" in prefer
+    context = f"http://{req.headers.get('Host')}/api/data/{parts[2]}/$metadata#{parts[3]}"
+    if "fetchXml" in req.query:
+        entity = ET.fromstring(req.query["fetchXml"]).find("entity")
+        fetch = ET.fromstring(req.query["fetchXml"])
+        if entity is None or entity.get("name") + "s" != parts[3]:
+            return reply(400, {"error": {"code": "0x80041103", "message": "The entity name in the FetchXml does not match the entity set."}})
+        attributes = {a.get("name") for a in entity.findall("attribute")} or None
+        page, count = int(fetch.get("page", 1)), int(fetch.get("count", 5000))
+        chunk = records[(page - 1) * count:page * count]
+        body = {"@odata.context": context, "value": [d365_record(data, r, False, annotations, attributes) for r in chunk]}
+        if page * count < len(records):
+            body["@Microsoft.Dynamics.CRM.morerecords"] = True
+        return reply(200, body, "application/json; odata.metadata=minimal")
+    match = re.search(r"odata\.maxpagesize=(\d+)", prefer)
+    size, skip = int(match.group(1)) if match else 5000, int(req.query.get("$skiptoken", 0))
+    photo = "entityimage" in req.query.get("$select", "").split(",")
+    body = {"@odata.context": context, "value": [d365_record(data, r, photo, annotations) for r in records[skip:skip + size]]}
+    if skip + size < len(records):
+        query = dict(req.query, **{"$skiptoken": str(skip + size)})
+        body["@odata.nextLink"] = f"http://{req.headers.get('Host')}{req.path}?{urllib.parse.urlencode(query, safe='$,*')}"
+    return reply(200, body, "application/json; odata.metadata=minimal")
 
 
 # --- serving ----------------------------------------------------------------------------------

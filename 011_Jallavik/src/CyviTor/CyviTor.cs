@@ -18,6 +18,10 @@ namespace CyviTor
         eWAITTIMEOUT = -2,
         eFILENOTEXISTS = -3,
         eINDEXOUTOFRANGE = -3,
+        // HRESULT names of the same contract
+        S_OK = 0,
+        E_FAIL = unchecked((int)0x80004005),
+        E_ACCESSDENIED = unchecked((int)0x80070005),
     }
 
     /// <summary>

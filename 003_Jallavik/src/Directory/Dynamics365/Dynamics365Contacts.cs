@@ -49,7 +49,7 @@ namespace Jallavik.Directory.Dynamics365
                 
                 GraphToken myToken = new GraphToken();
                 Int64 nValidUntil = 0;
-                if (myToken.GetToken(myjTokenJson.ToString(), ref token, out nValidUntil))
+                if (myToken.GetToken(myjTokenJson.ToString(), out token, out nValidUntil))
                 {
                     dtValidUntil = DateTimeOffset.FromUnixTimeSeconds(nValidUntil).ToLocalTime();
                     dtValidUntil = dtValidUntil.AddSeconds(-10);
@@ -156,11 +156,11 @@ namespace Jallavik.Directory.Dynamics365
                     return E_RESULT_CODES.E_ACCESSDENIED;
                 }
             }
-            if (_jContacts.Count > 0)
-            {
-                JObject myObj = _jContacts.Children<JObject>().ElementAt(nIndex);
-                ppContact = new Dynamics365Contact(myObj);
-            }
+            // An empty page (a FetchXml page past an exact multiple of the page size) is the end
+            if (_jContacts.Count == 0)
+                return E_RESULT_CODES.E_ACCESSDENIED;
+            JObject myObj = _jContacts.Children<JObject>().ElementAt(nIndex);
+            ppContact = new Dynamics365Contact(myObj);
             return E_RESULT_CODES.S_OK;
         }
         #endregion

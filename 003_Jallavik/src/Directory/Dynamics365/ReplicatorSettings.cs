@@ -5,7 +5,6 @@ using System.Xml.Linq;
 using System.IO;
 using System.Xml.XPath;
 using NLog;
-using EICOM.Contact;
 using Jallavik.Shared.Common.Crypto;
 
 namespace Jallavik.Directory.Dynamics365
