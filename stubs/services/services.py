@@ -10,6 +10,7 @@ forward proxy gets it, is answered by the service at that port.
 Usage: services.py CERTFILE KEYFILE WORKDIR   (WORKDIR holds the client certificate, client.pem)
 """
 import base64
+import gzip
 import hashlib
 import hmac
 import json
@@ -25,6 +26,7 @@ import time
 import traceback
 import urllib.parse
 import xml.etree.ElementTree as ET
+from xml.sax.saxutils import escape
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -403,6 +405,104 @@ def dynamics365(req):
         query = dict(req.query, **{"$skiptoken": str(skip + size)})
         body["@odata.nextLink"] = f"http://{req.headers.get('Host')}{req.path}?{urllib.parse.urlencode(query, safe='$,*')}"
     return reply(200, body, "application/json; odata.metadata=minimal")
+
+
+# --- Salesforce: partner SOAP API and OAuth token ------------------------------------------------
+
+SF_BATCH = 3      # the service may give fewer records a batch than asked; this one gives at most 3
+SF_CURSORS = {}   # query locator -> (object, fields, records, position, batch size)
+SOAP_NS = {"soap": "http://schemas.xmlsoap.org/soap/envelope/", "p": "urn:partner.soap.sforce.com"}
+
+
+def soap_reply(req, status, body, default_ns=' xmlns="urn:partner.soap.sforce.com"'):
+    text = ('<?xml version="1.0" encoding="UTF-8"?><soapenv:Envelope xmlns:soapenv="http://schemas.xmlsoap.org/soap/envelope/"'
+            f'{default_ns} xmlns:sf="urn:sobject.partner.soap.sforce.com"'
+            f' xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"><soapenv:Body>{body}</soapenv:Body></soapenv:Envelope>').encode()
+    headers = {}
+    if "gzip" in (req.headers.get("Accept-Encoding") or ""):
+        text, headers = gzip.compress(text), {"Content-Encoding": "gzip"}
+    return reply(status, text, "text/xml; charset=utf-8", headers)
+
+
+def soap_fault(req, code, message):
+    return soap_reply(req, 500, f'<soapenv:Fault><faultcode>sf:{code}</faultcode><faultstring>{code}: {escape(message)}</faultstring>'
+                                f'<detail><sf:fault xmlns:sf="urn:fault.partner.soap.sforce.com"><sf:exceptionCode>{code}</sf:exceptionCode>'
+                                f'<sf:exceptionMessage>{escape(message)}</sf:exceptionMessage></sf:fault></detail></soapenv:Fault>', "")
+
+
+def sf_batch(req, cursor_id):
+    obj, fields, records, pos, size = SF_CURSORS.pop(cursor_id)
+    chunk, pos = records[pos:pos + size], pos + min(size, len(records) - pos)
+    done = pos >= len(records)
+    locator = "<queryLocator xsi:nil=\"true\"/>"
+    if not done:
+        cursor_id = f"01g{secrets.token_hex(6)}-{pos}"
+        SF_CURSORS[cursor_id] = (obj, fields, records, pos, size)
+        locator = f"<queryLocator>{cursor_id}</queryLocator>"
+    rows = "".join(f"<records><sf:type>{obj}</sf:type><sf:Id>{escape(r['Id'])}</sf:Id>"
+                   + "".join(f"<sf:{f}>{escape(str(r.get(f, '')))}</sf:{f}>" for f in fields) + "</records>" for r in chunk)
+    return f"<result><done>{str(done).lower()}</done>{locator}{rows}<size>{len(records)}</size></result>"
+
+
+@service(port=8106, names=("login.salesforce.com",))
+def salesforce(req):
+    data = load("sforce.json")
+    if req.path == "/services/oauth2/token" and req.method == "POST":
+        form = req.form()
+        if data["clients"].get(form.get("client_id")) != form.get("client_secret"):
+            return reply(400, {"error": "invalid_client_id", "error_description": "client identifier invalid"})
+        if form.get("grant_type") != "password" or data["users"].get(form.get("username")) != form.get("password"):
+            return reply(400, {"error": "invalid_grant", "error_description": "authentication failure"})
+        return reply(200, {"access_token": issue_token(7200), "instance_url": f"https://{req.headers.get('Host', 'login.salesforce.com')}",
+                           "id": f"https://login.salesforce.com/id/00D000000000001/{form['username']}", "token_type": "Bearer",
+                           "issued_at": str(int(time.time() * 1000)), "signature": secrets.token_hex(16)})
+    if not req.path.startswith("/services/Soap/u/") or req.method != "POST":
+        return reply(404, [{"errorCode": "NOT_FOUND", "message": "The requested resource does not exist"}])
+    body = gzip.decompress(req.body) if req.headers.get("Content-Encoding") == "gzip" else req.body
+    envelope = ET.fromstring(body)
+    call = envelope.find("soap:Body", SOAP_NS)[0]
+    op, arg = call.tag.split("}")[1], lambda name: call.findtext(f"p:{name}", "", SOAP_NS)
+    if op == "login":
+        if data["users"].get(arg("username")) != arg("password") or not arg("password"):
+            return soap_fault(req, "INVALID_LOGIN", "Invalid username, password, security token; or user locked out.")
+        version = req.path.split("/")[4]
+        return soap_reply(req, 200, f"<loginResponse><result><serverUrl>http://{req.headers.get('Host')}/services/Soap/u/{version}/00D000000000001"
+                                    f"</serverUrl><sessionId>{issue_token(7200)}</sessionId><userId>0055g00000Stand01</userId></result></loginResponse>")
+    session = envelope.findtext("soap:Header/p:SessionHeader/p:sessionId", "", SOAP_NS)
+    if TOKENS.get(session, 0) < time.time():
+        return soap_fault(req, "INVALID_SESSION_ID", "Invalid Session ID found in SessionHeader: Illegal Session")
+    objects = data["objects"]
+    if op == "describeGlobal":
+        return soap_reply(req, 200, "<describeGlobalResponse><result><encoding>UTF-8</encoding><maxBatchSize>200</maxBatchSize>" + "".join(
+            f"<sobjects><label>{o['label']}</label><name>{n}</name><queryable>true</queryable></sobjects>" for n, o in objects.items())
+            + "</result></describeGlobalResponse>")
+    if op == "describeSObject":
+        obj = objects.get(arg("sObjectType"))
+        if obj is None:
+            return soap_fault(req, "INVALID_TYPE", f"sObject type '{arg('sObjectType')}' is not supported.")
+        return soap_reply(req, 200, "<describeSObjectResponse><result>" + "".join(
+            f"<fields><label>{escape(f['label'])}</label><name>{f['name']}</name></fields>" for f in obj["fields"])
+            + f"<label>{obj['label']}</label><name>{arg('sObjectType')}</name></result></describeSObjectResponse>")
+    if op == "query":
+        match = re.fullmatch(r"\s*SELECT\s+(.+?)\s+FROM\s+(\w+)(?:\s+LIMIT\s+(\d+))?\s*", arg("queryString"), re.I | re.S)
+        if not match:
+            return soap_fault(req, "MALFORMED_QUERY", "unexpected token")
+        fields, obj = [f.strip() for f in match.group(1).split(",")], objects.get(match.group(2))
+        if obj is None:
+            return soap_fault(req, "INVALID_TYPE", f"sObject type '{match.group(2)}' is not supported.")
+        unknown = [f for f in fields if f not in {x["name"] for x in obj["fields"]}]
+        if unknown:
+            return soap_fault(req, "INVALID_FIELD", f"No such column '{unknown[0]}' on entity '{match.group(2)}'.")
+        records = obj["records"][:int(match.group(3))] if match.group(3) else obj["records"]
+        asked = int(envelope.findtext("soap:Header/p:QueryOptions/p:batchSize", "500", SOAP_NS))
+        cursor = f"01g{secrets.token_hex(6)}-0"
+        SF_CURSORS[cursor] = (match.group(2), [f for f in fields if f != "Id"], records, 0, min(asked, SF_BATCH))
+        return soap_reply(req, 200, f"<queryResponse>{sf_batch(req, cursor)}</queryResponse>")
+    if op == "queryMore":
+        if arg("queryLocator") not in SF_CURSORS:
+            return soap_fault(req, "INVALID_QUERY_LOCATOR", "invalid query locator")
+        return soap_reply(req, 200, f"<queryMoreResponse>{sf_batch(req, arg('queryLocator'))}</queryMoreResponse>")
+    return soap_fault(req, "UNKNOWN_EXCEPTION", f"unsupported call {op}")
 
 
 # --- serving ----------------------------------------------------------------------------------

@@ -127,6 +127,8 @@ namespace EsForceReplicator
             {
                 PasswEmail = xrootElement.SelectSingleNode("PasswEmail")?.InnerText;
                 PasswUrl = xrootElement.SelectSingleNode("PasswUrl")?.InnerText;
+                // The password login goes to PasswUrl; without one the default stays.
+                host = string.IsNullOrEmpty(PasswUrl) ? host : PasswUrl;
                 PasswToken = DecryptPass(xrootElement.SelectSingleNode("PasswToken")?.InnerText);
             }
             else
