@@ -14,10 +14,12 @@ using System.Linq;
 
 namespace Host
 {
-    public class Callback : Jallavik.Directory.Domino.IDominoValueCallback
+    public class Callback : Jallavik.Directory.Domino.IDominoValueCallback, EGooglePeopleReplicator.IProgressCallback
     {
         public void OnValueFound(string key, string value, string optional) =>
             Console.WriteLine($"  callback: {key} = {value}" + (optional != null ? $" ({optional})" : ""));
+
+        public void ProgressInfo(int step, int max, string text) => Console.WriteLine($"  progress: {step}/{max} {text}");
     }
 
     public static class Program

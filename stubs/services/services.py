@@ -505,6 +505,31 @@ def salesforce(req):
     return soap_fault(req, "UNKNOWN_EXCEPTION", f"unsupported call {op}")
 
 
+# --- Google People API --------------------------------------------------------------------------
+
+PEOPLE_PAGE = 2   # the API may give fewer persons a page than asked; this one gives at most 2
+
+
+@service(names=("people.googleapis.com",))
+def google_people(req):
+    data = load("people.json")
+    auth = req.headers.get("Authorization", "")
+    if not (req.bearer() or auth[7:] in data["tokens"]):
+        return reply(401, {"error": {"code": 401, "status": "UNAUTHENTICATED", "message": "Request had invalid authentication credentials. "
+                                     "Expected OAuth 2 access token, login cookie or other valid authentication credential."}})
+    if req.path != "/v1/people/me/connections":
+        return reply(404, {"error": {"code": 404, "status": "NOT_FOUND", "message": "Requested entity was not found."}})
+    if not req.query.get("personFields"):
+        return reply(400, {"error": {"code": 400, "status": "INVALID_ARGUMENT", "message": "personFields mask is required."}})
+    start = int(req.query.get("pageToken") or 0)
+    size = min(int(req.query.get("pageSize", 100)), PEOPLE_PAGE)
+    persons = data["persons"]
+    page = {"connections": persons[start:start + size], "totalPeople": len(persons), "totalItems": len(persons)}
+    if start + size < len(persons):
+        page["nextPageToken"] = str(start + size)
+    return reply(200, page)
+
+
 # --- serving ----------------------------------------------------------------------------------
 
 class Handler(BaseHTTPRequestHandler):
