@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace Host
 {
@@ -74,7 +75,8 @@ namespace Host
                     object[] args = step.Skip(1).Select(a => a == "callback" ? new Callback()
                         : a.StartsWith("@") ? (object)File.ReadAllText(a.Substring(1)) : a).ToArray();
                     object result = Driver.Call(target, name, args, out object[] all, out var ps);
-                    Console.WriteLine($"{name} -> {Show(result)}");
+                    bool isVoid = ps.Length > 0 && ((MethodInfo)ps[0].Member).ReturnType == typeof(void);
+                    Console.WriteLine(isVoid ? $"{name} done" : $"{name} -> {Show(result)}");
                     for (int i = 0; i < all.Length; i++)
                         if (ps[i].IsOut)
                             Console.WriteLine($"  {ps[i].Name}: {Show(all[i])}");
