@@ -71,6 +71,12 @@ class Request:
         return token is not None and TOKENS.get(token, 0) > time.time()
 
 
+def next_link(req, skip):
+    # the same request from the next record on: an OData next link
+    query = dict(req.query, **{"$skiptoken": str(skip)})
+    return f"http://{req.headers.get('Host')}{req.path}?{urllib.parse.urlencode(query, safe='$,()*')}"
+
+
 def reply(status, body, content_type="application/json", headers=None):
     if not isinstance(body, (bytes, str)):
         body = json.dumps(body)
@@ -260,8 +266,7 @@ def graph_page(req, context, items):
     page = {"@odata.context": f"{base}/{req.path.split('/')[1]}/$metadata#{context}",
             "value": [graph_select(i, req.query.get("$select")) for i in items[skip:skip + top]]}
     if skip + top < len(items):
-        query = dict(req.query, **{"$skiptoken": str(skip + top)})
-        page["@odata.nextLink"] = f"{base}{req.path}?{urllib.parse.urlencode(query, safe='$,()')}"
+        page["@odata.nextLink"] = next_link(req, skip + top)
     return reply(200, page)
 
 
@@ -402,8 +407,7 @@ def dynamics365(req):
     photo = "entityimage" in req.query.get("$select", "").split(",")
     body = {"@odata.context": context, "value": [d365_record(data, r, photo, annotations) for r in records[skip:skip + size]]}
     if skip + size < len(records):
-        query = dict(req.query, **{"$skiptoken": str(skip + size)})
-        body["@odata.nextLink"] = f"http://{req.headers.get('Host')}{req.path}?{urllib.parse.urlencode(query, safe='$,*')}"
+        body["@odata.nextLink"] = next_link(req, skip + size)
     return reply(200, body, "application/json; odata.metadata=minimal")
 
 
