@@ -106,11 +106,7 @@ namespace Tests
         public void OpenFailsWithoutUserOrSecretAndWithoutStoredCredentials()
         {
             // user and secret stay from an earlier open in the same process: a new host process
-            var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe")} EGooglePeopleReplicator.EGooglePeopleServer OpenSourceDatabase {ClientId} <GooglePeopleRoot><SourceUserName>user</SourceUserName></GooglePeopleRoot>")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string output = host.StandardOutput.ReadToEnd() + host.StandardError.ReadToEnd();
-            host.WaitForExit();
+            string output = Stand.RunHost($"EGooglePeopleReplicator.EGooglePeopleServer OpenSourceDatabase {ClientId} <GooglePeopleRoot><SourceUserName>user</SourceUserName></GooglePeopleRoot>");
             Assert.Contains("OpenSourceDatabase -> eFAILED\n  last error: Failed to read xml settings!", output);
 
             object server = Server();

@@ -35,11 +35,9 @@ namespace Tests
                 store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, "GraphTokenTest", false));
                 store.Add(new X509Certificate2(new X509Certificate2(pfx, "").RawData));
             }
-            string settings = Stand.Settings("graphtoken-cert.json");
-            object token = NewToken();
-            object[] all;
-            Assert.True((bool)Driver.Call(token, "GetToken", new object[] { settings }, out all), Driver.LastError(token));
-            Assert.StartsWith("st-", (string)all[1]);
+            // a host process of its own reads the store as it now lies on disk
+            string output = Stand.RunHost($"Jallavik.Directory.GraphToken GetToken @{Stand.SettingsPath("graphtoken-cert.json")} out");
+            Assert.Contains("GetToken -> True\n  token: st-", output);
         }
 
         [Fact]

@@ -17,12 +17,26 @@ namespace Tests
             return (string)all[1];
         }
 
-        /// <summary>A stored settings file of the host stand-in.</summary>
-        public static string Settings(string name)
+        /// <summary>Where a stored settings file of the host stand-in lies.</summary>
+        public static string SettingsPath(string name)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-            return File.ReadAllText(Path.Combine(dir, "stubs", "Host", "settings", name));
+            return Path.Combine(dir, "stubs", "Host", "settings", name);
+        }
+
+        /// <summary>A stored settings file of the host stand-in.</summary>
+        public static string Settings(string name) => File.ReadAllText(SettingsPath(name));
+
+        /// <summary>A run of the host stand-in in a process of its own; what it printed.</summary>
+        public static string RunHost(string arguments)
+        {
+            var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe")} {arguments}")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = host.StandardOutput.ReadToEnd() + host.StandardError.ReadToEnd();
+            host.WaitForExit();
+            return output;
         }
     }
 }
