@@ -37,7 +37,7 @@ namespace Tests
             }
             // a host process of its own reads the store as it now lies on disk
             string output = Stand.RunHost($"Jallavik.Directory.GraphToken GetToken @{Stand.SettingsPath("graphtoken-cert.json")} out");
-            Assert.Contains("GetToken -> True\n  token: st-", output);
+            Assert.True(output.Contains("GetToken -> True\n  token: st-"), output);
         }
 
         [Fact]

@@ -18,8 +18,15 @@ openssl req -newkey rsa:2048 -nodes -subj "/CN=login.microsoftonline.com" \
 printf 'subjectAltName=%s\n' "$san" > server.ext
 openssl x509 -req -in server.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 2 \
   -extfile server.ext -out server.pem 2>/dev/null
-openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=GraphTokenTest" \
-  -keyout client.key -out client.pem 2>/dev/null
+# Mono's certificate store loses a private key one of whose values is a byte short (its leading
+# byte zero, about one key in twenty): the client key is made again until none is.
+full_length='import re, sys
+text = sys.stdin.read()
+size = lambda name: len(bytes.fromhex(re.sub(r"[^0-9a-f]", "", re.search(name + r":\s*\n((?:\s+[0-9a-f:]+\n)+)", text).group(1))).lstrip(b"\0"))
+sys.exit([size(n) for n in ("privateExponent", "prime1", "prime2", "exponent1", "exponent2", "coefficient")] != [256] + [128] * 5)'
+until openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=GraphTokenTest" \
+    -keyout client.key -out client.pem 2>/dev/null &&
+  openssl rsa -in client.key -noout -text 2>/dev/null | python3 -c "$full_length"; do :; done
 openssl pkcs12 -export -in client.pem -inkey client.key -passout pass: -out client.pfx \
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 
