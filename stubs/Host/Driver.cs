@@ -12,9 +12,10 @@ namespace Host
 {
     public static class Driver
     {
-        /// <summary>Creates the class whose [ProgId] (or, lacking one, full name) is name.</summary>
-        public static object Create(string name)
+        /// <summary>Every class beside the host, by [ProgId] and by full name; read once.</summary>
+        static readonly Lazy<Dictionary<string, Type>> Classes = new Lazy<Dictionary<string, Type>>(() =>
         {
+            var classes = new Dictionary<string, Type>();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string dll in Directory.GetFiles(dir, "*.dll").Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.Location)).Distinct())
             {
@@ -25,11 +26,19 @@ namespace Host
                 foreach (Type t in types.Where(t => t.IsClass && !t.IsAbstract))
                 {
                     var progId = t.GetCustomAttribute<ProgIdAttribute>();
-                    if ((progId != null && progId.Value == name) || t.FullName == name)
-                        return Activator.CreateInstance(t);
+                    if (progId != null && !classes.ContainsKey(progId.Value)) classes[progId.Value] = t;
+                    if (t.FullName != null && !classes.ContainsKey(t.FullName)) classes[t.FullName] = t;
                 }
             }
-            throw new ArgumentException("no class with ProgId or name " + name);
+            return classes;
+        });
+
+        /// <summary>Creates the class whose [ProgId] (or, lacking one, full name) is name.</summary>
+        public static object Create(string name)
+        {
+            if (!Classes.Value.TryGetValue(name, out Type type))
+                throw new ArgumentException("no class with ProgId or name " + name);
+            return Activator.CreateInstance(type);
         }
 
         static IEnumerable<Type> Surface(Type t) => new[] { t }.Concat(t.GetInterfaces());
@@ -40,14 +49,14 @@ namespace Host
         /// </summary>
         public static object Call(object target, string name, object[] args, out object[] all) => Call(target, name, args, out all, out _);
 
-        public static object Call(object target, string name, object[] args, out object[] all, out ParameterInfo[] ps)
+        public static object Call(object target, string name, object[] args, out object[] all, out MethodInfo method)
         {
             var methods = Surface(target.GetType()).SelectMany(t => t.GetMethods()).Where(m => m.Name == name).ToList();
             var withOut = methods.FirstOrDefault(m => m.GetParameters().Length == args.Length);
             var inOnly = methods.FirstOrDefault(m => m.GetParameters().Count(p => !p.IsOut) == args.Length);
-            MethodInfo method = (args.Any(a => "out".Equals(a)) ? withOut ?? inOnly : inOnly ?? withOut)
+            method = (args.Any(a => "out".Equals(a)) ? withOut ?? inOnly : inOnly ?? withOut)
                 ?? throw new MissingMethodException(target.GetType().Name, name);
-            ps = method.GetParameters();
+            var ps = method.GetParameters();
             all = new object[ps.Length];
             var given = new Queue<object>(args);
             for (int i = 0; i < ps.Length; i++)
@@ -65,18 +74,21 @@ namespace Host
 
         public static object Call(object target, string name, params object[] args) => Call(target, name, args, out _);
 
+        static PropertyInfo Property(object target, string name) =>
+            Surface(target.GetType()).Select(t => t.GetProperty(name)).FirstOrDefault(p => p != null);
+
         public static void Set(object target, string name, string value)
         {
-            var prop = Surface(target.GetType()).Select(t => t.GetProperty(name)).First(p => p != null);
+            var prop = Property(target, name);
             try { prop.SetValue(target, Convert(value, prop.PropertyType)); }
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
-        public static bool HasProperty(object target, string name) => Surface(target.GetType()).Any(t => t.GetProperty(name) != null);
+        public static bool HasProperty(object target, string name) => Property(target, name) != null;
 
         public static object Get(object target, string name)
         {
-            var prop = Surface(target.GetType()).Select(t => t.GetProperty(name)).FirstOrDefault(p => p != null);
+            var prop = Property(target, name);
             if (prop == null) return null;
             try { return prop.GetValue(target); }
             catch (TargetInvocationException ex) { throw ex.InnerException; }
@@ -118,10 +130,12 @@ namespace Host
             return code;
         }
 
+        static Type ContactInterface(object contact) => contact.GetType().GetInterfaces().First(i => i.Name == "IECOMContact");
+
         /// <summary>A named property of a contact where it answers, else GetFieldValue(name).</summary>
         public static string Field(object contact, string name)
         {
-            var iface = contact.GetType().GetInterfaces().First(i => i.Name == "IECOMContact");
+            var iface = ContactInterface(contact);
             string value = null;
             try { value = (string)iface.GetProperty(name)?.GetValue(contact); }
             catch (TargetInvocationException) { }
@@ -129,10 +143,7 @@ namespace Host
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
-        public static byte[] Binary(object contact, string name)
-        {
-            var iface = contact.GetType().GetInterfaces().First(i => i.Name == "IECOMContact");
-            return iface.GetMethod("GetBinaryFieldValue").Invoke(contact, new object[] { name }) as byte[];
-        }
+        public static byte[] Binary(object contact, string name) =>
+            ContactInterface(contact).GetMethod("GetBinaryFieldValue").Invoke(contact, new object[] { name }) as byte[];
     }
 }

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 
 namespace Host
 {
@@ -74,9 +73,9 @@ namespace Host
                 {
                     object[] args = step.Skip(1).Select(a => a == "callback" ? new Callback()
                         : a.StartsWith("@") ? (object)File.ReadAllText(a.Substring(1)) : a).ToArray();
-                    object result = Driver.Call(target, name, args, out object[] all, out var ps);
-                    bool isVoid = ps.Length > 0 && ((MethodInfo)ps[0].Member).ReturnType == typeof(void);
-                    Console.WriteLine(isVoid ? $"{name} done" : $"{name} -> {Show(result)}");
+                    object result = Driver.Call(target, name, args, out object[] all, out var method);
+                    Console.WriteLine(method.ReturnType == typeof(void) ? $"{name} done" : $"{name} -> {Show(result)}");
+                    var ps = method.GetParameters();
                     for (int i = 0; i < all.Length; i++)
                         if (ps[i].IsOut)
                             Console.WriteLine($"  {ps[i].Name}: {Show(all[i])}");
@@ -98,8 +97,10 @@ namespace Host
 
         static void Failed(object target, object result)
         {
+            if (!false.Equals(result) && !(result != null && result.GetType().IsEnum && System.Convert.ToInt32(result) != 0))
+                return;
             string error = Driver.LastError(target);
-            if (!string.IsNullOrEmpty(error) && (false.Equals(result) || (result != null && result.GetType().IsEnum && System.Convert.ToInt32(result) != 0)))
+            if (!string.IsNullOrEmpty(error))
                 Console.WriteLine($"  last error: {error}");
         }
 
