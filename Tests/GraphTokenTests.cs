@@ -24,11 +24,7 @@ namespace Tests
         {
             // Mono's store keeps the private key apart from the certificate: certmgr puts it there
             string pfx = System.IO.Path.Combine(Stand.Dir, "client.pfx");
-            var certmgr = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("certmgr", $"-importKey -c -p \"\" My {pfx}")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            string imported = certmgr.StandardOutput.ReadToEnd();
-            certmgr.WaitForExit();
-            Assert.Contains("1 keys(s) imported", imported);
+            Assert.Contains("1 keys(s) imported", Stand.Run("certmgr", $"-importKey -c -p \"\" My {pfx}"));
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);

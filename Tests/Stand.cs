@@ -28,15 +28,18 @@ namespace Tests
         /// <summary>A stored settings file of the host stand-in.</summary>
         public static string Settings(string name) => File.ReadAllText(SettingsPath(name));
 
-        /// <summary>A run of the host stand-in in a process of its own; what it printed.</summary>
-        public static string RunHost(string arguments)
+        /// <summary>A program run in a process of its own; what it printed.</summary>
+        public static string Run(string program, string arguments)
         {
-            var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe")} {arguments}")
+            var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string output = host.StandardOutput.ReadToEnd() + host.StandardError.ReadToEnd();
-            host.WaitForExit();
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
             return output;
         }
+
+        /// <summary>A run of the host stand-in in a process of its own; what it printed.</summary>
+        public static string RunHost(string arguments) =>
+            Run("mono", $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe")} {arguments}");
     }
 }
