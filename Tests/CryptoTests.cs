@@ -9,10 +9,12 @@ namespace Tests
 {
     public class CryptoTests
     {
-        [Fact]
-        public void HmacMatchesHmacSha1()
+        [Theory]
+        [InlineData(16)]
+        [InlineData(100)] // longer than the block size: hashed first
+        public void HmacMatchesHmacSha1(int keyLength)
         {
-            byte[] key = Enumerable.Range(1, 16).Select(i => (byte)(i * 7)).ToArray();
+            byte[] key = Enumerable.Range(1, keyLength).Select(i => (byte)(i * 7)).ToArray();
             byte[] message = System.Text.Encoding.UTF8.GetBytes("The quick brown fox jumps over the lazy dog, twice over the block size of SHA-1.");
             var hmac = new ECryptoHmac();
             hmac.UncheckedSetKey(key);

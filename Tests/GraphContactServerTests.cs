@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Host;
 using Xunit;
 
@@ -48,7 +49,12 @@ namespace Tests
             string settings = Stand.Settings("graphusers.xml");
             Assert.Equal(new[] { "Ada Lovelace", "Alan Turing", "Grace Hopper", "Guest Visitor" }, Walk(settings, "displayName"));
             Assert.Equal(new[] { "Ken Thompson" }, Walk(settings.Replace(">Enabled<", ">Disabled<"), "displayName"));
-            Assert.Equal(5, Walk(settings.Replace("<FilterStatus>Enabled</FilterStatus>", ""), "displayName").Count);
+            // with no schema the filter starts the query
+            string noSchema = Regex.Replace(settings, "<Schema>.*</Schema>", "<Schema/>", RegexOptions.Singleline);
+            Assert.Equal(new[] { "Ken Thompson" }, Walk(noSchema.Replace(">Enabled<", ">Disabled<"), "displayName"));
+            // unfiltered; the user list is the one result set, whatever folders the settings hold too
+            Assert.Equal(5, Walk(settings.Replace("<FilterStatus>Enabled</FilterStatus>", "").Replace("<Folders/>",
+                "<Folders><item upn=\"ada.lovelace@example.com\" folder=\"ada.lovelace@example.com\"/></Folders>"), "displayName").Count);
         }
 
         [Fact]

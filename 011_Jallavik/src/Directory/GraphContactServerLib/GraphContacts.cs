@@ -159,7 +159,8 @@ namespace Jallavik.Directory.GraphContactServerLib
                 }
                 else
                 {
-                    if (GetFolder(++_idxFolder) == false)
+                    // The user list (index -1) is a single result set: it ends here
+                    if (_idxFolder == -1 || GetFolder(++_idxFolder) == false)
                     {
                         ppContact = null;
                         return CyviTor.E_RESULT_CODES.eFALSE;

@@ -4,12 +4,6 @@ using System.Security.Cryptography;
 
 namespace Jallavik.Shared.Common.Crypto
 {
-  enum CipherDir
-  {
-    ENCRYPTION,
-    DECRYPTION
-  };
-
   class ECrypto3DES_EDE2 
   {
     private ECryptoDES m_des1 = new ECryptoDES();

@@ -28,7 +28,7 @@ namespace Jallavik.Shared.Common.Crypto
       byte[] k = new byte[n];
       byte[] m = new byte[n * 5];
       byte[] key = new byte[n];
-      SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
+      using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
 
       // i indicates the roll of dci* (see below)
       for (int i = 0; i < (Int32)byout.Length; i += shalen)
@@ -193,7 +193,7 @@ namespace Jallavik.Shared.Common.Crypto
     /// <param name="byOut"></param>
     public static void DefaultHash(byte[] byIn, ref byte[] byOut)
     {
-      SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
+      using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
       byOut = sha.ComputeHash(byIn, 0, byIn.Length);
     } // end DefaultHash
 

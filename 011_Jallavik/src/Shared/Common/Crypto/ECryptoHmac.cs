@@ -36,11 +36,12 @@ namespace Jallavik.Shared.Common.Crypto
     public void UncheckedSetKey(byte[] userKey)
     {
       Restart();
-      if (userKey.Length <= Blocksize)
-        ECryptoHelper.CopyBytes(userKey, 0, userKey.Length, ref this.m_buf, AccessIpad);
+      // A key longer than the block size is replaced by its hash
+      if (userKey.Length > Blocksize)
+        ECryptoHelper.DefaultHash(userKey, ref userKey);
+      ECryptoHelper.CopyBytes(userKey, 0, userKey.Length, ref this.m_buf, AccessIpad);
 
-      // Pad the key even if longer than blocksize so we don't
-      // have to catch the exception ourselves in the event it's too long.
+      // Pad the key with zeros up to the block size
       for (int i = 0; i < Blocksize - userKey.Length; i++)
         this.m_buf[AccessIpad + userKey.Length + i] = 0;
 
