@@ -27,6 +27,9 @@ namespace Tests
         {
             Assert.Equal(new[] { "Ada Lovelace", "Blaise Pascal", "Dorothy Vaughan", "Emmy Noether" },
                 Walk(Stand.Settings("nfon-phonebook.json")));
+            // one entry a page: the page that holds only the restricted entry is passed over
+            Assert.Equal(new[] { "Ada Lovelace", "Blaise Pascal", "Dorothy Vaughan", "Emmy Noether" },
+                Walk(Stand.Settings("nfon-phonebook.json").Replace("\"PageSize\": 2", "\"PageSize\": 1")));
         }
 
         [Fact]

@@ -34,11 +34,9 @@ namespace NfonReplicator
         {
             var obj = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(sJson);
             
-            // Throws a null reference rather than this error when one of the three required keys
-            // is absent.
-            if (string.IsNullOrWhiteSpace(obj["apiKey"].ToString()) ||
-                string.IsNullOrWhiteSpace(obj["apiSecret"].ToString()) ||
-                string.IsNullOrWhiteSpace(obj["kNumber"].ToString()))
+            if (string.IsNullOrWhiteSpace(obj["apiKey"]?.ToString()) ||
+                string.IsNullOrWhiteSpace(obj["apiSecret"]?.ToString()) ||
+                string.IsNullOrWhiteSpace(obj["kNumber"]?.ToString()))
             {
                 NfonReplicatorLog.Error("Some required configuration values are missing");
                 throw new InvalidOperationException();

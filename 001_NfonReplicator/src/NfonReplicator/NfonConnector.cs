@@ -141,7 +141,7 @@ namespace NfonReplicator
 
         private static string Base64_HMACSHA1(string message, string secret)
         {
-            HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secret));
+            using HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secret));
             byte[] data = Encoding.UTF8.GetBytes(message);
             return Convert.ToBase64String(hmac.ComputeHash(data));
         }

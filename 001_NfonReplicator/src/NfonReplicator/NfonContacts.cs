@@ -78,8 +78,9 @@ namespace NfonReplicator
                     jContacts = aTokens.Select(x => x.Parent.Parent.Parent).ToArray();
                 }
 
-                // Throws if the filter left no items, which GetFirst and GetNext surface as a
-                // failure.
+                // A page whose items are all restricted is passed over for the next one.
+                if (jContacts.Length == 0)
+                    return _Url.Length > 0 && GetContacts();
                 jContact = jContacts.First();
                 nIndex = 0;
 
