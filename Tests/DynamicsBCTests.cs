@@ -43,6 +43,11 @@ namespace Tests
             Assert.Equal("displayName, email, phoneNumber&$expand=picture", Driver.Get(config, "FieldMapping"));
             Driver.Set(config, "FieldMapping", "<Fields><Field ids=\"displayName\"/><Field ids=\"email\"/></Fields>");
             Assert.Equal("displayName, email", Driver.Get(config, "FieldMapping"));
+
+            // what AsXml gives is read back the same, markup characters too
+            Driver.Set(config, "AsXml", Stand.Settings("bc.xml").Replace("<Filter></Filter>", "<Filter>city eq 'A &amp; B' and no lt 5 &lt; 6</Filter>"));
+            Driver.Set(config, "AsXml", (string)Driver.Get(config, "AsXml"));
+            Assert.Equal("city eq 'A & B' and no lt 5 < 6", DynamicsBCConfig.Instance.Filter);
         }
 
         [Fact]
@@ -61,6 +66,8 @@ namespace Tests
             Assert.True((bool)Driver.Call(config, "Login"));
             Assert.False((bool)Driver.Call(config, "Properties", "nothing", "out"));
             Assert.False((bool)Driver.Call(config, "Properties", "", "out"));
+            // a count the service does not give is none
+            Assert.Equal(0, DynamicsBCConnect.GetEntityCount());
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Xml.Linq;
 
 namespace Jallavik.Directory.DynamicsBC
@@ -244,20 +245,20 @@ namespace Jallavik.Directory.DynamicsBC
         private String GetAsXml()
         {
             return ("<Configuration> \r\n" +
-                        "                        <BaseUrl>" + this.BaseUrl + "</BaseUrl>\r\n" +
-                        "                        <Platform>" + this.Platform + "</Platform>\r\n" +
-                        "                        <Version>" + this.Version + "</Version>\r\n" +
+                        "                        <BaseUrl>" + SecurityElement.Escape(this.BaseUrl) + "</BaseUrl>\r\n" +
+                        "                        <Platform>" + SecurityElement.Escape(this.Platform) + "</Platform>\r\n" +
+                        "                        <Version>" + SecurityElement.Escape(this.Version) + "</Version>\r\n" +
 
-                        "                        <TenantId>" + this.TenantId + "</TenantId>\r\n" +
-                        "                        <ClientId>" + this.ClientId + "</ClientId>\r\n" +
-                        "                        <ClientSecret>" + this.ClientSecret + "</ClientSecret>\r\n" +
-                        "                        <CertificateName>" + this.CertificateName + "</CertificateName>\r\n" +
+                        "                        <TenantId>" + SecurityElement.Escape(this.TenantId) + "</TenantId>\r\n" +
+                        "                        <ClientId>" + SecurityElement.Escape(this.ClientId) + "</ClientId>\r\n" +
+                        "                        <ClientSecret>" + SecurityElement.Escape(this.ClientSecret) + "</ClientSecret>\r\n" +
+                        "                        <CertificateName>" + SecurityElement.Escape(this.CertificateName) + "</CertificateName>\r\n" +
 
-                        "                        <Environment>" + this.Environment + "</Environment>\r\n" +
-                        "                        <Company>" + this.Company + "</Company>\r\n" +
-                        "                        <CompanyId>" + this.CompanyId + "</CompanyId>\r\n" +
-                        "                        <Entity>" + this.Entity + "</Entity>\r\n" +
-                        "                        <Filter>" + this.Filter + "</Filter>       \r\n" +
+                        "                        <Environment>" + SecurityElement.Escape(this.Environment) + "</Environment>\r\n" +
+                        "                        <Company>" + SecurityElement.Escape(this.Company) + "</Company>\r\n" +
+                        "                        <CompanyId>" + SecurityElement.Escape(this.CompanyId) + "</CompanyId>\r\n" +
+                        "                        <Entity>" + SecurityElement.Escape(this.Entity) + "</Entity>\r\n" +
+                        "                        <Filter>" + SecurityElement.Escape(this.Filter) + "</Filter>       \r\n" +
                     "                    </Configuration>");
         }
 

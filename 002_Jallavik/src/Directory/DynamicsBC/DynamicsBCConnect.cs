@@ -194,7 +194,7 @@ namespace Jallavik.Directory.DynamicsBC
         {
             String sCountUri = cfg.BaseUrl + "/" + cfg.Platform + "/" + cfg.TenantId + "/" + cfg.Environment + "/" + cfg.Version + "/companies(" + cfg.CompanyId + ")/" + cfg.Entity + "/$count";
             String sCountValue = GetServiceAsync(sCountUri);
-            return int.Parse(sCountValue);
+            return int.TryParse(sCountValue, out int count) ? count : 0;
         }
 
 
@@ -289,8 +289,8 @@ namespace Jallavik.Directory.DynamicsBC
 		private static String GetServiceAsync(string serviceUrl)
         {
             RefreshToken();
-            DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();
-            var response = httpClient.GetAsync(serviceUrl).Result;
+            using DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();
+            using var response = httpClient.GetAsync(serviceUrl).Result;
             var result = response.Content.ReadAsStringAsync();
             result.Wait();
             if (response.IsSuccessStatusCode)
@@ -310,8 +310,9 @@ namespace Jallavik.Directory.DynamicsBC
         /// <returns>Picture bytes</returns>
         private static Byte[] GetContactPictureAsync(String serviceUrl)
         {
-            DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();
-            var response = httpClient.GetAsync(serviceUrl).Result;
+            RefreshToken();
+            using DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();
+            using var response = httpClient.GetAsync(serviceUrl).Result;
             var result = response.Content.ReadAsByteArrayAsync();
             result.Wait();
             if (response.IsSuccessStatusCode)

@@ -70,7 +70,7 @@ namespace Jallavik.Shared.Common.Crypto
             ECryptoHelper.Mash(passwordBytes, ref macKey, 1);
             ECryptoHmac cryptoHmac = new ECryptoHmac();
             cryptoHmac.UncheckedSetKey(macKey);
-            if (encodeddata.Substring(0, 1) == "$")
+            if (encodeddata.StartsWith("$"))
                 encodeddata = encodeddata.Substring(1);
             if (encodeddata.Length % 2 != 0)
                 return false;
@@ -122,12 +122,14 @@ namespace Jallavik.Shared.Common.Crypto
                 return false;
             byte[] text = new byte[decrypted.Length - 20];
             Array.Copy(decrypted, text, decrypted.Length - 20);
-            UTF8Encoding utf8Encoding = new UTF8Encoding();
-            plaintext = utf8Encoding.GetString(text);
             byte[] mac = new byte[20];
             Array.Copy(decrypted, decrypted.Length - 20, mac, 0, 20);
             cryptoHmac.Update(text);
-            return ECryptoHelper.ArraysEqual(cryptoHmac.TruncatedFinal(20), mac);
+            if (!ECryptoHelper.ArraysEqual(cryptoHmac.TruncatedFinal(20), mac))
+                return false;
+            UTF8Encoding utf8Encoding = new UTF8Encoding();
+            plaintext = utf8Encoding.GetString(text);
+            return true;
         }
     }
 }

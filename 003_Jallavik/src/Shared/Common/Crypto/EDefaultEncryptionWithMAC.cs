@@ -154,7 +154,7 @@ namespace Jallavik.Shared.Common.Crypto
 
             // convert hex string input into converted data
 
-            if (encodeddata.Substring(0, 1) == "$")
+            if (encodeddata.StartsWith("$"))
             {
                 encodeddata = encodeddata.Substring(1);
             }
@@ -275,9 +275,6 @@ namespace Jallavik.Shared.Common.Crypto
             byte[] abOutputPlainText = new byte[nPtLength];
             Array.Copy(abOutput, abOutputPlainText, abOutput.Length - 20);
 
-            var u8 = new System.Text.UTF8Encoding();
-            plaintext = u8.GetString(abOutputPlainText);
-
             //  store hmac for later comparison
             //  HMAC is written at the end of the unpadded data file
             byte[] abSecuredHMAC = new byte[20];
@@ -298,6 +295,8 @@ namespace Jallavik.Shared.Common.Crypto
                 return false;
             }
 
+            var u8 = new System.Text.UTF8Encoding();
+            plaintext = u8.GetString(abOutputPlainText);
             return true;
         } // decrypt buffer
 

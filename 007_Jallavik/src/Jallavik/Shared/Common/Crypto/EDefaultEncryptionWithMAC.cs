@@ -92,7 +92,7 @@ namespace Jallavik.Shared.Common.Crypto
             ECryptoHmac hmac = new ECryptoHmac();
             hmac.UncheckedSetKey(key);
 
-            if (encodeddata.Substring(0, 1) == "$")
+            if (encodeddata.StartsWith("$"))
             {
                 encodeddata = encodeddata.Substring(1);
             }
@@ -184,8 +184,6 @@ namespace Jallavik.Shared.Common.Crypto
 
             byte[] uncheckedPlainBuffer = new byte[plainData.Length - 20];
             Array.Copy(plainData, uncheckedPlainBuffer, plainData.Length - 20);
-            UTF8Encoding encoding = new UTF8Encoding();
-            plaintext = encoding.GetString(uncheckedPlainBuffer);
 
             byte[] receivedMac = new byte[20];
             Array.Copy(plainData, plainData.Length - 20, receivedMac, 0, 20);
@@ -196,6 +194,8 @@ namespace Jallavik.Shared.Common.Crypto
                 return false;
             }
 
+            UTF8Encoding encoding = new UTF8Encoding();
+            plaintext = encoding.GetString(uncheckedPlainBuffer);
             return true;
         }
     }
