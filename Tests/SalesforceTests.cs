@@ -29,6 +29,7 @@ namespace Tests
             Assert.Equal("eOK", Driver.Name(Driver.Call(replicator, "OpenSourceDatabase", settings, Attributes)));
             var seen = new List<string>();
             Assert.Equal("eFALSE", Driver.Name(Driver.Contacts(replicator, c => seen.Add(Driver.Field(c, "DisplayName") + " " + Driver.Field(c, "Email")))));
+            Assert.Equal("eFALSE", Driver.Name(Driver.Call(replicator, "GetContactNext", "out")));    // and stays at the end
             return seen;
         }
 
@@ -41,6 +42,22 @@ namespace Tests
             Assert.Equal(new[] { "Contact=Contact", "Account=Account", "Lead=Lead" }, Names((string)all[0]));
             Driver.Call(replicator, "GetObjectAttributes", new object[] { "Contact", "out" }, out all);
             Assert.Equal("Phone=Business Phone", Names((string)all[1])[5]);
+        }
+
+        [Fact]
+        public void TheFirstCallGoesThroughTheProxySet()
+        {
+            // the service answers as a proxy; a host without a dot is local, and no name is resolved
+            object replicator = Replicator();
+            Driver.Call(replicator, "SetProxy", 1, "http://127.0.0.1:8106", "", "", "");
+            try
+            {
+                Assert.Equal(0, Driver.Call(replicator, "DoLogin", Stand.Settings("sforce-password.xml").Replace("127.0.0.1:8106", "sforce:8106")));
+            }
+            finally
+            {
+                Driver.Call(replicator, "SetProxy", 0, "", "", "", "");
+            }
         }
 
         [Fact]

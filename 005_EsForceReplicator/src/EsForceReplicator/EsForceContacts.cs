@@ -47,7 +47,7 @@ namespace EsForceReplicator
         {
             // After the last page GetNextPage returns null, and every later call then returns
             // null.
-            if (++_iCurrentIndex >= _arrItems.Count())
+            if (_arrItems != null && ++_iCurrentIndex >= _arrItems.Count())
             {
                 _arrItems = _sForceClient.GetNextPage();
                 _iCurrentIndex = 0;

@@ -134,6 +134,7 @@ namespace EsForceReplicator
             }catch(Newtonsoft.Json.JsonException e)
             {
                 Console.WriteLine("JSON Fehler: " + e.Message);
+                throw new ApplicationException(e.Message, e);
             }
             catch(Exception e)
             {

@@ -113,6 +113,7 @@ namespace EsForceReplicator
                     BypassList = bypass,
                     Credentials = new System.Net.NetworkCredential(EsForceSettings.ProxyUsr, EsForceSettings.ProxyPwd)
                 };
+                request.Proxy = this.Proxy;
             }
             // The compression flags, set at construction or through the properties, are handed to
             // the wrapper on each request.
