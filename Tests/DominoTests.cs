@@ -4,6 +4,7 @@ using System.Linq;
 using Domino::Jallavik.Directory.Domino;
 using Domino::Jallavik.Shared.Common.Crypto;
 using Host;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -55,6 +56,16 @@ namespace Tests
         {
             object server = Open(Stand.Settings("domino.xml").Replace("domino-pass-1", "wrong"), "eFAILED");
             Assert.Contains("Authenticate async failed", Driver.LastError(server));
+        }
+
+        [Fact]
+        public void ErrorRepliesAreLoggedWithTheirDetail()
+        {
+            EDominoLogger.Error("Reply:", JObject.Parse("{\"error\":{\"code\":\"E42\",\"message\":\"no view\"}}"));
+            Assert.EndsWith(";Reply: E42 no view.", EDominoLogger.LastError());
+            EDominoLogger.Error("Reply:", JObject.Parse("{\"status\":400}"));
+            Assert.Contains(";Reply: {", EDominoLogger.LastError());
+            Assert.Contains("\"status\": 400", EDominoLogger.LastError());
         }
 
         class Values : IDominoValueCallback

@@ -158,9 +158,9 @@ namespace Jallavik.Directory.Domino
                         result["@unid"] = "@unid";
                     // Sorting ignores case, so "Name" and "name" land next to each other; keys and
                     // values stay paired by position.
-                    var sortedResult = new SortedDictionary<string, string>(result, StringComparer.OrdinalIgnoreCase);
-                    keys = sortedResult.Keys.ToArray();
-                    values = sortedResult.Values.ToArray();
+                    var sortedResult = result.OrderBy(r => r.Key, StringComparer.OrdinalIgnoreCase).ToList();
+                    keys = sortedResult.Select(r => r.Key).ToArray();
+                    values = sortedResult.Select(r => r.Value).ToArray();
                     return true;
                 }
             }

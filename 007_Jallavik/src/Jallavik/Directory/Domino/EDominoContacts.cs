@@ -47,10 +47,11 @@ namespace Jallavik.Directory.Domino
                     // The block start is rounded down to a multiple of the cache size, e.g. index
                     // 457 with size 200 loads the block at 400; a cache size of 0 here would
                     // divide by zero.
-                    _sourceBlockCache = EDominoDrapi.ReadCacheBlock(nAdaptedIndex);
-                    /* no source block receive or empty source, nothing to do*/
-                    if (_sourceBlockCache == null || RetrievedCount==0)
+                    var sourceBlock = EDominoDrapi.ReadCacheBlock(nAdaptedIndex);
+                    /* no source block receive or empty source, nothing to do: the current block stays*/
+                    if (sourceBlock == null || sourceBlock.Records.Count == 0)
                         return null;
+                    _sourceBlockCache = sourceBlock;
                 }
                 /* return iterator for current index*/
                 int nIndex = Index - StartIndex;

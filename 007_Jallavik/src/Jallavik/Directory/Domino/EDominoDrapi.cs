@@ -372,7 +372,7 @@ namespace Jallavik.Directory.Domino
                             sourceReadCache.TotalEntries = totalCount;
 
                             // Calculate estimations for full absolute retrieval time
-                            int entriesFetched = Math.Min(EDominoSettings.bulksize + start, totalCount);
+                            int entriesFetched = Math.Min(EDominoSettings.bulksize + start, totalCount) - start;
                             if (entriesFetched > 0 && totalCount > 0)
                             {
                                 if (entriesFetched >= totalCount)
@@ -411,7 +411,7 @@ namespace Jallavik.Directory.Domino
             {
                 EDominoLogger.Error(string.Format("ReadSourceBlock (async) failed (start: {0})", start), ex);
                 EDominoLogger.Debug("Requested Uri: " + sUri);
-                if (string.IsNullOrEmpty(responseBody))
+                if (!string.IsNullOrEmpty(responseBody))
                 {
                     EDominoLogger.Debug("Response body: " + responseBody);
                 }

@@ -55,9 +55,7 @@ namespace Jallavik.Directory.Domino
         {
             if (jObject == null)
             {
-                // The second argument is a format argument; the text holds no placeholder, so this
-                // detail does not appear in the message.
-                _logger.Error(message, "Empty JObject. No additional error information.");
+                _logger.Error($"{message} Empty JObject. No additional error information.");
             }
             else
             {
@@ -66,14 +64,14 @@ namespace Jallavik.Directory.Domino
                 {
                     var code = error["code"]?.ToString() ?? string.Empty;
                     var msg = error["message"]?.ToString() ?? string.Empty;                  
-                    _logger.Error($"{message}", $"{code} {msg}.");
+                    _logger.Error($"{message} {code} {msg}.");
                 }
                 else
                 {
                     // Only the first 100 characters of the JSON are passed on, keeping large
                     // replies out of the log.
                     string content = jObject.ToString().Substring(0, Math.Min(100, jObject.ToString().Length));
-                    _logger.Error($"{message}", content);
+                    _logger.Error($"{message} {content}");
                 }
             }
         }
