@@ -37,10 +37,14 @@ namespace Tests
         }
 
         [Fact]
-        public void WrongSecretGivesFalseAndTheRefusal()
+        public void WrongSecretOrScopeGivesFalseAndTheRefusal()
         {
             object token = NewToken();
             object[] all;
+            // a refused scope after a success: no token is left over from the success
+            Assert.True((bool)Driver.Call(token, "GetToken", Stand.Settings("graphtoken.json"), "out"));
+            Assert.False((bool)Driver.Call(token, "GetToken", Stand.Settings("graphtoken.json").Replace("\"https://graph.microsoft.com\"", "\"https://graph.microsoft.com User.Read\""), "out"));
+            Assert.StartsWith("Scope provided is not supported", Driver.LastError(token));
             Assert.False((bool)Driver.Call(token, "GetToken", new object[] { Stand.Settings("graphtoken.json").Replace("stand-in-secret-1", "wrong") }, out all));
             Assert.Equal("", all[1]);
             Assert.Contains("AADSTS7000215", Driver.LastError(token));

@@ -154,6 +154,7 @@ namespace Jallavik.Directory.GraphTokenLib
             catch (Microsoft.Identity.Client.MsalServiceException ex) when (ex.Message.Contains("AADSTS70011"))
             {
                 // Invalid scope. The scope has to be of the form "https://resourceurl/.default"
+                AccessToken = String.Empty;
                 LastError = "Scope provided is not supported";
                 LastError += Environment.NewLine;
                 LastError += "Invalid scope. The scope has to be of the form 'https://resourceurl/.default'";

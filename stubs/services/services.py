@@ -139,7 +139,8 @@ def microsoft_login(req):
     if app is None:
         return aad_error(400, "unauthorized_client", 700016,
                          f"Application with identifier '{form.get('client_id')}' was not found in the directory '{tenant}'.")
-    if form.get("grant_type") != "client_credentials" or not form.get("scope", "").endswith("/.default"):
+    # client credentials take resource scopes only: each one ends in /.default
+    if form.get("grant_type") != "client_credentials" or not all(s.endswith("/.default") for s in form.get("scope", "").split() or [""]):
         return aad_error(400, "invalid_scope", 70011, "The provided value for the input parameter 'scope' is not valid.")
     if "client_assertion" in form:
         if not app.get("certificate") or not assertion_ok(form["client_assertion"], app["certificate"], app["client_id"]):
