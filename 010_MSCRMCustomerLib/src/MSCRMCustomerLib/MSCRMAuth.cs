@@ -92,9 +92,8 @@ namespace MSCRMCustomerLib
             }
             catch (Exception e)
             {
-                // Callers get a plain Exception that carries only the original message, not its
-                // type or stack.
-                throw new Exception(e.Message);
+                // Callers get a plain Exception with the original message; the original is its inner exception.
+                throw new Exception(e.Message, e);
             }
         }
 
@@ -148,13 +147,11 @@ namespace MSCRMCustomerLib
                 IServiceManagement<IOrganizationService> organizationServiceManagement = ServiceConfigurationFactory.CreateManagement<IOrganizationService>(new Uri(organizationUri));
                 AuthenticationCredentials organizationCredentials = GetCredentials(organizationServiceManagement, endpointType);
 
-                // Get the organization service proxy.
-                using (OrganizationServiceProxy organizationProxy = GetProxy<IOrganizationService, OrganizationServiceProxy>(organizationServiceManagement, organizationCredentials))
-                {
-                    // Lets responses be returned as early-bound entity types.
-                    organizationProxy.EnableProxyTypes();
-                    return organizationProxy;
-                }
+                // Get the organization service proxy; the caller owns it and disposes it.
+                OrganizationServiceProxy organizationProxy = GetProxy<IOrganizationService, OrganizationServiceProxy>(organizationServiceManagement, organizationCredentials);
+                // Lets responses be returned as early-bound entity types.
+                organizationProxy.EnableProxyTypes();
+                return organizationProxy;
             }
             else
                 return null;
@@ -374,7 +371,7 @@ namespace MSCRMCustomerLib
                     {
                         strFault.AppendFormat("Timestamp: {0}\n", fault1.Detail.Timestamp.ToString());
                         strFault.AppendFormat("Code: {0}\n", fault1.Detail.ErrorCode.ToString());
-                        strFault.AppendFormat("Message: {0}\n", fault1.Detail.ErrorCode.ToString());
+                        strFault.AppendFormat("Message: {0}\n", fault1.Detail.Message);
                         strFault.AppendFormat("Trace: {0}\n", fault1.Detail.TraceText);
                         strFault.Append((fault1.Detail.InnerFault != null) ? "Has Inner Fault" : "No Inner Fault");
                     }
@@ -382,7 +379,7 @@ namespace MSCRMCustomerLib
                     {
                         strFault.AppendFormat("Timestamp: {0}\n", fault2.Detail.Timestamp.ToString());
                         strFault.AppendFormat("Code: {0}\n", fault2.Detail.ErrorCode.ToString());
-                        strFault.AppendFormat("Message: {0}\n", fault2.Detail.ErrorCode.ToString());
+                        strFault.AppendFormat("Message: {0}\n", fault2.Detail.Message);
                         strFault.Append((fault2.Detail.InnerFault != null) ? "Has Inner Fault" : "No Inner Fault");
                     }
                 }
