@@ -48,6 +48,14 @@ namespace Tests
         }
 
         [Fact]
+        public void AFetchWithItsOwnPageIsPagedOnToTheEnd()
+        {
+            var seen = new List<string>();
+            Walk(Stand.Settings("d365-fetch.xml").Replace("<fetch>", "<fetch page=\"1\" count=\"2\">"), seen, "fullname");
+            Assert.Equal(5, seen.Count);
+        }
+
+        [Fact]
         public void EncryptedSecretIsUsedDecrypted()
         {
             string secret = ECryptoManager.EncryptString("stand-in-secret-1", ReplicatorSettings.EREPLICATOR_GUID);

@@ -55,6 +55,7 @@ namespace Jallavik.Directory.Dynamics365
             try
             {
                 m_Log.Debug(MethodBase.GetCurrentMethod().ToString());
+                _Contacts?.Close();
                 _Contacts = null;
                 return E_RESULT_CODES.S_OK;
             }

@@ -79,7 +79,7 @@ namespace Jallavik.Directory.Dynamics365
                             xFetchElement.Add(new XAttribute("count", _nPageSize.ToString()));
                         }
                         String fetchXml = xFetch.ToString(SaveOptions.DisableFormatting);
-                        fetchXml = Uri.EscapeUriString(fetchXml);
+                        fetchXml = Uri.EscapeDataString(fetchXml);
                         return $"{ReplicatorSettings.AppUri}/api/data/{ReplicatorSettings.AppVersion}/{entity}s?fetchXml={fetchXml}";
                     }
                 }
@@ -106,12 +106,12 @@ namespace Jallavik.Directory.Dynamics365
                 }
                 XDocument xFetch = XDocument.Parse(ReplicatorSettings.AppObject);
                 var xFetchElement = xFetch.XPathSelectElement("fetch");
-                xFetchElement.Add(new XAttribute("page", (_idxContact / _nPageSize + 1).ToString()));
-                xFetchElement.Add(new XAttribute("count", _nPageSize.ToString()));
+                xFetchElement.SetAttributeValue("page", (_idxContact / _nPageSize + 1).ToString());
+                xFetchElement.SetAttributeValue("count", _nPageSize.ToString());
                 String entity = xFetch.XPathSelectElement("fetch/entity").Attribute("name").Value;
 
                 String fetchXml = xFetch.ToString(SaveOptions.DisableFormatting);
-                fetchXml = Uri.EscapeUriString(fetchXml);
+                fetchXml = Uri.EscapeDataString(fetchXml);
                 return $"{ReplicatorSettings.AppUri}/api/data/{ReplicatorSettings.AppVersion}/{entity}s?fetchXml={fetchXml}";
             }
             return _NextLink;
@@ -162,6 +162,11 @@ namespace Jallavik.Directory.Dynamics365
             JObject myObj = _jContacts.Children<JObject>().ElementAt(nIndex);
             ppContact = new Dynamics365Contact(myObj);
             return E_RESULT_CODES.S_OK;
+        }
+
+        internal void Close()
+        {
+            httpClient.Dispose();
         }
         #endregion
     }
