@@ -350,14 +350,15 @@ namespace EWSReplicator
                     ////////////////////////////////////////////
                     // We use EWS-Autodiscover to find secondary mailboxes
                     ////////////////////////////////////////////
-                    AutodiscoverService adService = new AutodiscoverService();
+                    // Signs in as the service does and follows the same redirections
+                    AutodiscoverService adService = new AutodiscoverService() { Credentials = service.Credentials, RedirectionUrlValidationCallback = RedirectionUrlValidationCallback };
                     if (adService != null)
                     {
                         GetUserSettingsResponse response = adService.GetUserSettings(_sUserEmail, UserSettingName.AlternateMailboxes);
                         if (response != null)
                         {
                             UserSettings lUserSettings = response.Settings;
-                            AlternateMailboxCollection amc = (AlternateMailboxCollection)lUserSettings[UserSettingName.AlternateMailboxes];
+                            AlternateMailboxCollection amc = lUserSettings.TryGetValue(UserSettingName.AlternateMailboxes, out object oMailboxes) ? (AlternateMailboxCollection)oMailboxes : null;
                             if (amc != null)
                             {
                                 foreach (var alternatemailbox in amc.Entries)
@@ -534,6 +535,8 @@ namespace EWSReplicator
                     folder = Folder.Bind(service, folder.ParentFolderId, view.PropertySet);
                     parentFolders.Add(folder);
                 }
+                else
+                    break;
             }
             if (parentFolders.Count < 3)
                 return false;
