@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using NLog;
 
 namespace EGooglePeopleReplicator
@@ -24,7 +25,7 @@ namespace EGooglePeopleReplicator
             string sTmp = inEx.Message.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None)[0];
             if (sTmp == null) sTmp = "";
             LastError = sTmp;
-            throw ex;
+            ExceptionDispatchInfo.Capture(ex).Throw();
         }
 
         internal static void Trace(string sMsg, Exception ex)
@@ -32,7 +33,7 @@ namespace EGooglePeopleReplicator
             System.Diagnostics.Trace.WriteLine(sMsg, ex.Message);
             NLogger.Trace(ex, sMsg);
             LastError = sMsg + ": " + ex.Message;
-            throw ex;
+            ExceptionDispatchInfo.Capture(ex).Throw();
         }
 
         internal static void Debug(string format, params object[] args)

@@ -282,7 +282,7 @@ namespace EGooglePeopleReplicator
             }
             catch (Google.Apis.Auth.OAuth2.Responses.TokenResponseException ex)
             {
-                string pathUserDeclined = EStatics.GoogleAuthStorePath("GoogleAuthError");
+                string pathUserDeclined = EStatics.GoogleAuthStorePath(client_id);
                 Directory.CreateDirectory(pathUserDeclined);
                 File.WriteAllText(Path.Combine(pathUserDeclined, EStatics.UserDeclinedFilename), "User refused to authorize GoogleConnector, delete this file to prompt for authorization again.");
                 EGooglePeopleLog.Trace(ex);

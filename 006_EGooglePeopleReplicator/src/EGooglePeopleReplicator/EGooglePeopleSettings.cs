@@ -96,7 +96,7 @@ namespace EGooglePeopleReplicator
             if (xmlRoot != null)
             {
                 SecurityProtocolType eProts = SecurityProtocolType.Tls13;
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\jallavik\MetaDirectory\Diagnostic");
+                using RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\jallavik\MetaDirectory\Diagnostic");
                 object oProts = regKey?.GetValue("SecurityProtocol");
                 string sProts = oProts as string;
                 if (sProts != null)
