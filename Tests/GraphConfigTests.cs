@@ -48,6 +48,13 @@ namespace Tests
             var contact = XElement.Parse(Out(Config(), "GetSchema", Stand.Graph, "v1.0", "contact"));
             Assert.Equal(new[] { "emailAddress", "physicalAddress", "phone" }, contact.Elements(edm + "ComplexType").Select(c => (string)c.Attribute("Name")));
             Assert.Equal("phoneType", (string)contact.Elements(edm + "ComplexType").Last().Element(edm + "EnumType").Attribute("Name"));
+
+            // no members of its own; a collection of a type whose name has digits; a type that holds itself
+            var group = XElement.Parse(Out(Config(), "GetSchema", Stand.Graph, "v1.0", "group"));
+            Assert.Equal("directoryObject", (string)group.Element(edm + "EntityType").Attribute("Name"));
+            var configuration = XElement.Parse(Out(Config(), "GetSchema", Stand.Graph, "v1.0", "certificateBasedAuthConfiguration"));
+            Assert.Equal(new[] { "x509CertificateRule", "publicError" }, configuration.Elements(edm + "ComplexType").Select(c => (string)c.Attribute("Name")));
+            Assert.Empty(configuration.Elements(edm + "ComplexType").Last().Elements(edm + "ComplexType"));
         }
 
         [Fact]

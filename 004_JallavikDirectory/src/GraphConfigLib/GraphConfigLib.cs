@@ -207,7 +207,8 @@ namespace Jallavik.Directory.GraphConfigLib
         /// <returns>result state</returns>
         private async static Task<HttpStatusCode> GetMailboxListAsync(MailboxResultHandler mbxHandler)
         {
-            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(new HttpClient(new GraphHttpProxyHandler()));
+            using HttpClient httpClient = new HttpClient(new GraphHttpProxyHandler());
+            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(httpClient);
             // $select limits the user properties to the ones the mailbox handler copies into its
             // result.
             var webApiUrl = AppSet.Instance.AppUri + "/" + AppSet.Instance.AppVersion + "/users?$select=id,displayName,mail,userType,accountEnabled,userPrincipalName,assignedLicenses";
@@ -245,7 +246,8 @@ namespace Jallavik.Directory.GraphConfigLib
                     return false;
                 }
 
-                ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(new HttpClient(new GraphHttpProxyHandler()));
+                using HttpClient httpClient = new HttpClient(new GraphHttpProxyHandler());
+                ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(httpClient);
 
                 var mbxHandler = new MailboxResultHandler();
 
@@ -343,7 +345,8 @@ namespace Jallavik.Directory.GraphConfigLib
             SubfoldersResultHandler fldHandler)
         {
             // access token from aad application
-            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(new HttpClient(new GraphHttpProxyHandler()));
+            using HttpClient httpClient = new HttpClient(new GraphHttpProxyHandler());
+            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(httpClient);
 
             // The handler adds this page's folders and fetches every further page before this task
             // completes.
@@ -472,26 +475,23 @@ namespace Jallavik.Directory.GraphConfigLib
                     JObject result = JsonConvert.DeserializeObject(content) as JObject;                    
                     processResult(result);
                 }
-                else if (response.Content.Headers.ContentType.MediaType == "application/json")
+                else if (response.Content.Headers.ContentType?.MediaType == "application/json")
                 {
                     var content = await response.Content.ReadAsStringAsync();
                     JObject result = JsonConvert.DeserializeObject(content) as JObject;
-                    var error = result["error"];
+                    var error = result?["error"];
                     if (null != error)
                     {
-                        // LastError becomes the Graph error code and message on two lines.
-                        GraphConfig.LastError = error["code"].ToString();
-                        GraphConfig.LastError += Environment.NewLine;
-                        GraphConfig.LastError += error["message"].ToString();
+                        // LastError becomes the Graph error code and message on two lines, set at
+                        // once as parallel requests may fail together.
+                        GraphConfig.LastError = error["code"] + Environment.NewLine + error["message"];
                         return response.StatusCode;
                     }                        
                 }
                 else
                 {
                     // A non-JSON error body is copied into LastError verbatim.
-                    GraphConfig.LastError = "Unhandled media type";
-                    GraphConfig.LastError += Environment.NewLine;
-                    GraphConfig.LastError += await response.Content.ReadAsStringAsync();
+                    GraphConfig.LastError = "Unhandled media type" + Environment.NewLine + await response.Content.ReadAsStringAsync();
                 }
                 // Successes, non-JSON errors and JSON error bodies without an "error" member all
                 // end here. Only a success calls processResult.

@@ -66,7 +66,8 @@ namespace Jallavik.Directory.MsGraphConfigLib
             if (null != next)
             {
                 // retrieve next batch of mailboxes
-                var proxy = new ProtectedApiCallHelper(new HttpClient(new GraphHttpProxyHandler()));
+                using var httpClient = new HttpClient(new GraphHttpProxyHandler());
+                var proxy = new ProtectedApiCallHelper(httpClient);
                 // Pages are fetched recursively and synchronously, one nested call per page. The
                 // outer task completes only after the last page.
                 proxy.CallWebApiAndProcessResultASync(next.ToString(), AppSet.Instance.AppToken, GetMailboxListCallback).Wait();
@@ -90,8 +91,8 @@ namespace Jallavik.Directory.MsGraphConfigLib
 
             foreach (JObject jValue in arrValues)
             {
-                var principal = jValue.Properties().Where(x => x.Name == "principalId").First();
-                var scope = jValue.Properties().Where(x => x.Name == "scope").First();
+                var principal = jValue.Properties().Where(x => x.Name == "principalId").FirstOrDefault();
+                var scope = jValue.Properties().Where(x => x.Name == "scope").FirstOrDefault();
                 if (null != principal && null != scope)
                 {
                     // Callbacks for different mailboxes can run at the same time, so adding to the

@@ -14,7 +14,7 @@ namespace Jallavik.Directory.MsGraphConfigLib
         /// <summary>
         /// rgx to analyse collection type
         /// </summary>
-        private static Regex _rgxCollection = new Regex("Collection\\(([a-zA-Z\\.]*)\\)", RegexOptions.Compiled);
+        private static Regex _rgxCollection = new Regex("Collection\\(([a-zA-Z0-9_\\.]*)\\)", RegexOptions.Compiled);
         
         /// <summary>
         /// root namespace mgr
@@ -65,9 +65,8 @@ namespace Jallavik.Directory.MsGraphConfigLib
                         // inside its derived type's copy.
                         ResolveBaseType(ref baseEntity);
                         // The base copy goes in as the first child so inherited members come
-                        // before the entity's own. This requires the entity to have at least one
-                        // child node.
-                        entity.FirstNode.AddBeforeSelf(baseEntity);
+                        // before the entity's own, also when it has none of its own.
+                        entity.AddFirst(baseEntity);
                     }
                 }
             }
@@ -110,15 +109,15 @@ namespace Jallavik.Directory.MsGraphConfigLib
                 if (null != complexType)
                 {
                     // A complex type is added at most once per element, even when several
-                    // properties use it.
-                    if (null == element.XPathSelectElement(".//graph:ComplexType[@Name='" + type + "']", _nsmgr))
+                    // properties use it, and never inside itself.
+                    if (null == element.XPathSelectElement("ancestor-or-self::graph:ComplexType[@Name='" + type + "'] | .//graph:ComplexType[@Name='" + type + "']", _nsmgr))
                     {
                         var complexChild = new XElement(complexType);
+                        // Added types go after all existing children, so the element's own members
+                        // stay first. It is added before it is resolved, so the check above sees it.
+                        element.LastNode.AddAfterSelf(complexChild);
                         ResolveBaseType(ref complexChild);
                         ResolveComplexType(ref complexChild);
-                        // Added types go after all existing children, so the element's own members
-                        // stay first.
-                        element.LastNode.AddAfterSelf(complexChild);
                     }
                 }
                 #endregion

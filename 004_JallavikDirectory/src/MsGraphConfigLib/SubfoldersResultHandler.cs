@@ -41,7 +41,8 @@ namespace Jallavik.Directory.MsGraphConfigLib
             // process next page
             JToken next = jResult["@odata.nextLink"];
             // A new client is made for each page, so the proxy settings are read again every time.
-            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(new HttpClient(new GraphHttpProxyHandler()));
+            using HttpClient httpClient = new HttpClient(new GraphHttpProxyHandler());
+            ProtectedApiCallHelper proxy = new ProtectedApiCallHelper(httpClient);
             // Pages are followed recursively and synchronously. The first request's task completes
             // only after the last page has been added.
             if (null != next)
