@@ -110,7 +110,7 @@ namespace LyncExtension
                 string _language = "7";
                 if (qsDictionary.ContainsKey("lang"))
                 {
-                    _language = qsDictionary["lang"];
+                    _language = Uri.EscapeDataString(qsDictionary["lang"]);
                 }
                 //Add other params
                 string sitePath = addUrl + "&s=0&lang=" + _language + "&view=3" + GetInfoForUrl(conversation);
