@@ -103,6 +103,14 @@ namespace Tests
         }
 
         [Fact]
+        public void AnObjectWithoutRecordsIsEmpty()
+        {
+            object replicator = Replicator();
+            Assert.Equal("eOK", Driver.Name(Driver.Call(replicator, "OpenSourceDatabase", Stand.Settings("sforce-password.xml"), "<Object name=\"Lead\"><Attribute name=\"Name\"/></Object>")));
+            Assert.Equal("eFALSE", Driver.Name(Driver.Call(replicator, "GetContactFirst", "out")));
+        }
+
+        [Fact]
         public void RequestsGoGzippedAndRepliesComeBackUnpacked()
         {
             var listener = new HttpListener();

@@ -256,12 +256,13 @@ namespace EsForceReplicator
         }
 
         /// <summary>
-        /// Returns a copy so the caller's array is not the result object's own array.
+        /// Returns a copy so the caller's array is not the result object's own array; a result
+        /// without records gives an empty one.
         /// </summary>
         public sObject[] GetFirstPage()
         {
-            var data = new sObject[_sfResult.records.Length];
-            _sfResult.records.CopyTo(data, 0);
+            var data = new sObject[_sfResult.records?.Length ?? 0];
+            _sfResult.records?.CopyTo(data, 0);
             return data;
         }
 
