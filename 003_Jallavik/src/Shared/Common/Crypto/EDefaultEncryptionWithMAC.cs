@@ -270,8 +270,6 @@ namespace Jallavik.Shared.Common.Crypto
             //  plaintext length is file length
             int nPtLength = abOutput.Length - 20;
 
-            //
-            //  output password buffer to global string
             byte[] abOutputPlainText = new byte[nPtLength];
             Array.Copy(abOutput, abOutputPlainText, abOutput.Length - 20);
 
@@ -295,6 +293,8 @@ namespace Jallavik.Shared.Common.Crypto
                 return false;
             }
 
+            //
+            //  output password buffer to global string
             var u8 = new System.Text.UTF8Encoding();
             plaintext = u8.GetString(abOutputPlainText);
             return true;
