@@ -44,7 +44,7 @@ namespace NfonReplicator
 
             // The signature covers the path and query only, never scheme, host or port, so url
             // must start with "/".
-            string _sign = Sign(NfonConfig.ApiSecret, "GET", md5, contentType, utcDate, url);
+            string signature = Sign(NfonConfig.ApiSecret, "GET", md5, contentType, utcDate, url);
             string sURL = $"{NfonConfig.scheme}://{NfonConfig.host}:{NfonConfig.port}{url}";
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sURL);
@@ -71,7 +71,7 @@ namespace NfonReplicator
             request.Accept = "*/*";
 
             // The header value joins the key and the signature with a colon.
-            request.Headers.Add("Authorization", $"NFON-API {NfonConfig.ApiKey}:{_sign}");
+            request.Headers.Add("Authorization", $"NFON-API {NfonConfig.ApiKey}:{signature}");
             request.Headers.Add("x-nfon-date", utcDate);
             request.Headers.Add("Content-MD5", md5);
 

@@ -28,7 +28,7 @@ namespace NfonReplicator
             JToken jFldValue = null;
             if (bstrKey == "href")
                 jFldValue = jContact.SelectToken("href");
-            else if (bstrKey.Substring(0, Math.Min(bstrKey.Length, 5)) == "links")
+            else if (bstrKey.StartsWith("links", StringComparison.Ordinal))
                 jFldValue = jContact.SelectToken(bstrKey + ".href");
             else
                 jFldValue = jContact.SelectToken("data[?(@.name == '" + bstrKey + "')].value");

@@ -12,8 +12,6 @@ namespace NfonReplicator
         private JToken jContact;
         private int nIndex;
 
-        public NfonContacts() : base() { }
-
         /// <summary>
         /// Restarts from the first page on every call, discarding any paging state.
         /// </summary>
@@ -61,8 +59,8 @@ namespace NfonReplicator
 
 
             // An empty _Url marks the last page for GetNext.
-            JToken @href = obj.SelectToken("$.links[?(@.rel == 'next')].href");
-            _Url = @href == null ? string.Empty : @href.ToString();
+            JToken href = obj.SelectToken("$.links[?(@.rel == 'next')].href");
+            _Url = href == null ? string.Empty : href.ToString();
 
             if (obj["items"].HasValues)
             {
