@@ -15,7 +15,7 @@ namespace Tests
         {
             object config = Driver.Call(Driver.Create("Jallavik.Directory.DynamicsBC.ConfigFactory"), "GetInstance");
             Driver.Set(config, "AsXml", settings);
-            DynamicsBCConfig.Instance._AccessToken = "";    // no token left from an earlier test
+            DynamicsBCConfig.Instance.AccessToken = "";    // no token left from an earlier test
             return config;
         }
 

@@ -47,8 +47,8 @@ namespace Jallavik.Directory.DynamicsBC
         public String Filter { get; set; } = String.Empty;
         public String Entity { get; set; }
 
-        internal String _AccessToken { get; set; } = String.Empty;
-        internal DateTimeOffset _ValidUntil { get; set; } = DateTimeOffset.Now;
+        internal String AccessToken { get; set; } = String.Empty;
+        internal DateTimeOffset ValidUntil { get; set; } = DateTimeOffset.Now;
 
         internal bool ProxyUse { get; set; }
         internal String ProxySvr { get; set; } = String.Empty;
@@ -153,7 +153,7 @@ namespace Jallavik.Directory.DynamicsBC
                 DynamicsBCLogger.Error("Login exception: ", ex);
             }
 
-            this._AccessToken = string.Empty;
+            this.AccessToken = string.Empty;
             return false;
         }
 
@@ -161,9 +161,8 @@ namespace Jallavik.Directory.DynamicsBC
         {
             try
             {
-                if (!String.IsNullOrEmpty(this._AccessToken))
+                if (!String.IsNullOrEmpty(this.AccessToken))
                 {
-                    var apiClient = new DynamicsBCList();
                     if (DynamicsBCConnect.GetEnvironments(out environments))
                         return true;
                 }
@@ -182,9 +181,8 @@ namespace Jallavik.Directory.DynamicsBC
         {
             try
             {
-                if (!String.IsNullOrEmpty(this._AccessToken))
+                if (!String.IsNullOrEmpty(this.AccessToken))
                 {
-                    var apiClient = new DynamicsBCList();
                     if (DynamicsBCConnect.GetCompanies(out companies))
                         return true;
                 }
@@ -204,9 +202,8 @@ namespace Jallavik.Directory.DynamicsBC
         {
             try
             {
-                if (!String.IsNullOrEmpty(_AccessToken))
+                if (!String.IsNullOrEmpty(AccessToken))
                 {
-                    var apiClient = new DynamicsBCList();
                     if (DynamicsBCConnect.GetEntities(all, out entities))
                         return true;
                 }
@@ -225,9 +222,8 @@ namespace Jallavik.Directory.DynamicsBC
         {
             try
             {
-                if (!String.IsNullOrEmpty(this._AccessToken))
+                if (!String.IsNullOrEmpty(this.AccessToken))
                 {
-                    var apiClient = new DynamicsBCList();
                     if (DynamicsBCConnect.GetEntityProperties(entity, out properties))
                         return true;
                 }

@@ -19,7 +19,7 @@ namespace Jallavik.Directory.DynamicsBC
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls13 | System.Net.SecurityProtocolType.Tls12;
         }
 
-        private static DynamicsBCConfig cfg { get { return Jallavik.Directory.DynamicsBC.DynamicsBCConfig.Instance; } }
+        private static DynamicsBCConfig cfg { get { return DynamicsBCConfig.Instance; } }
 
         /// <summary>
         /// Check if access token is available and refresh if necessary
@@ -28,14 +28,12 @@ namespace Jallavik.Directory.DynamicsBC
         internal static bool RefreshToken()
         {
             // Refresh AccessToken if empty or expired
-            if (DynamicsBCConfig.Instance._AccessToken.Length == 0 || DynamicsBCConfig.Instance._ValidUntil < DateTimeOffset.Now)
+            if (cfg.AccessToken.Length == 0 || cfg.ValidUntil < DateTimeOffset.Now)
             {
-                string TokenValue = string.Empty;
-                DateTimeOffset TokenTime = DateTimeOffset.Now;
-                if (Instance.GetAccessToken(out TokenValue, out TokenTime))
+                if (Instance.GetAccessToken(out string token, out DateTimeOffset validUntil))
                 {
-                    cfg._AccessToken = TokenValue;
-                    cfg._ValidUntil = TokenTime;
+                    cfg.AccessToken = token;
+                    cfg.ValidUntil = validUntil;
                 }
                 else return false;
             }
@@ -62,10 +60,9 @@ namespace Jallavik.Directory.DynamicsBC
                 ["CertificateName"] = cfg.CertificateName
             };
 
-            Int64 unixTime = 0;
             GraphToken graphToken = new GraphToken();
             graphToken.SetProxy(cfg.ProxyUse, cfg.ProxySvr, cfg.ProxyByP, cfg.ProxyUsr, cfg.ProxyPwd);
-            if (graphToken.GetToken(configObj.ToString(), out token, out unixTime) || !string.IsNullOrEmpty(token))
+            if (graphToken.GetToken(configObj.ToString(), out token, out long unixTime) || !string.IsNullOrEmpty(token))
             {
                 validUntil = DateTimeOffset.FromUnixTimeSeconds(unixTime).ToLocalTime();
                 DynamicsBCLogger.Debug($"Access token valid until: {validUntil}.");
@@ -89,7 +86,7 @@ namespace Jallavik.Directory.DynamicsBC
         internal static bool GetEnvironments(out String jsEnvironments)
         {
             String EnvironmentsUri = cfg.BaseUrl + "/admin/v2.10/applications/businesscentral/environments";
-            jsEnvironments = GetEnvironmentAsync(EnvironmentsUri);
+            jsEnvironments = RequestEnvironments(EnvironmentsUri);
             return jsEnvironments?.Length > 0;
         }
 
@@ -102,7 +99,7 @@ namespace Jallavik.Directory.DynamicsBC
         internal static bool GetCompanies(out String jsCompanies)
         {
             String sCompaniesUri = cfg.BaseUrl + "/" + cfg.Platform + "/" + cfg.TenantId + "/" + cfg.Environment + "/" + cfg.Version + "/companies";
-            jsCompanies = GetCompaniesAsync(sCompaniesUri);
+            jsCompanies = RequestCompanies(sCompaniesUri);
             return jsCompanies?.Length > 0;
         }
 
@@ -115,7 +112,7 @@ namespace Jallavik.Directory.DynamicsBC
         /// <returns>true:ok/false:error</returns>
         internal static bool GetEntities(bool bAll, out String jsEntities)
         {
-            GetBaseMetaDataAsync("$metadata");
+            GetBaseMetaData("$metadata");
             IEnumerable<XElement> entities = null;
             if (bAll)
                 entities = _xmlMetaData.Descendants(_edm + "EntitySet");
@@ -145,7 +142,7 @@ namespace Jallavik.Directory.DynamicsBC
                 return false;
             }
 
-            GetBaseMetaDataAsync("$metadata");
+            GetBaseMetaData("$metadata");
 
             string entityType = _xmlMetaData.Descendants(_edm + "EntitySet").FirstOrDefault(e => e.Attribute("Name")?.Value == entitySet)?.Attribute("EntityType")?.Value;
             if (entityType != null)
@@ -182,7 +179,7 @@ namespace Jallavik.Directory.DynamicsBC
 
             String sContactsUri = $"{cfg.BaseUrl}/{cfg.Platform}/{cfg.TenantId}/{cfg.Environment}/{cfg.Version}/companies({cfg.CompanyId})/{cfg.Entity}?$top={top}&$skip={skip}&{sSelect}{sFilter}";
 
-            return GetServiceAsync(sContactsUri);
+            return RequestService(sContactsUri);
         }
 
 
@@ -193,7 +190,7 @@ namespace Jallavik.Directory.DynamicsBC
         internal static int GetEntityCount()
         {
             String sCountUri = cfg.BaseUrl + "/" + cfg.Platform + "/" + cfg.TenantId + "/" + cfg.Environment + "/" + cfg.Version + "/companies(" + cfg.CompanyId + ")/" + cfg.Entity + "/$count";
-            String sCountValue = GetServiceAsync(sCountUri);
+            String sCountValue = RequestService(sCountUri);
             return int.TryParse(sCountValue, out int count) ? count : 0;
         }
 
@@ -205,7 +202,7 @@ namespace Jallavik.Directory.DynamicsBC
         /// <returns>Base64 encoded Image / data-url</returns>
         internal static String GetContactPicture(String pictureUrl)
         {
-            Byte[] pictureContent = GetContactPictureAsync(pictureUrl);
+            Byte[] pictureContent = RequestContactPicture(pictureUrl);
             return Convert.ToBase64String(pictureContent);
         }
 
@@ -218,7 +215,7 @@ namespace Jallavik.Directory.DynamicsBC
         static readonly XNamespace _edmx = "http://docs.oasis-open.org/odata/ns/edmx";
         static readonly XNamespace _edm = "http://docs.oasis-open.org/odata/ns/edm";
 
-        private static void GetBaseMetaDataAsync(String item)
+        private static void GetBaseMetaData(String item)
         {
             if (_xmlMetaData != null)
                 return;
@@ -234,7 +231,7 @@ namespace Jallavik.Directory.DynamicsBC
         }
 
 
-        private static String GetEnvironmentAsync(string urlEnvironments)
+        private static String RequestEnvironments(string urlEnvironments)
         {
             RefreshToken();
             using (DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient())
@@ -257,7 +254,7 @@ namespace Jallavik.Directory.DynamicsBC
         }
 
 
-        private static String GetCompaniesAsync(string urlCompanies)
+        private static String RequestCompanies(string urlCompanies)
         {
             RefreshToken();
             using (DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient())
@@ -286,7 +283,7 @@ namespace Jallavik.Directory.DynamicsBC
 		/// </summary>
 		/// <param name="serviceUrl">Service url</param>
 		/// <returns>Service response</returns>
-		private static String GetServiceAsync(string serviceUrl)
+		private static String RequestService(string serviceUrl)
         {
             RefreshToken();
             using DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();
@@ -308,7 +305,7 @@ namespace Jallavik.Directory.DynamicsBC
         /// </summary>
         /// <param name="serviceUrl">Picture url</param>
         /// <returns>Picture bytes</returns>
-        private static Byte[] GetContactPictureAsync(String serviceUrl)
+        private static Byte[] RequestContactPicture(String serviceUrl)
         {
             RefreshToken();
             using DynamicsBCHttpClient httpClient = new DynamicsBCHttpClient();

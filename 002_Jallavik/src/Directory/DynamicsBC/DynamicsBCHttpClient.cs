@@ -36,7 +36,7 @@ namespace Jallavik.Directory.DynamicsBC
     {
         public DynamicsBCHttpClient() : base(new DynamicsBCClientHandler())
         {
-            DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", DynamicsBCConfig.Instance._AccessToken);
+            DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", DynamicsBCConfig.Instance.AccessToken);
         }
     }
 }

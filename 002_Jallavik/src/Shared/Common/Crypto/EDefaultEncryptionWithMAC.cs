@@ -46,10 +46,10 @@ namespace Jallavik.Shared.Common.Crypto
             byte[] mac = cryptoHmac.TruncatedFinal(20);
             Array.Resize(ref data, data.Length + mac.Length);
             Array.Copy(mac, 0, data, data.Length - mac.Length, mac.Length);
-            byte padding = (byte) (8 - data.Length % 8);
-            Array.Resize(ref data, data.Length + (int) padding);
+            byte padding = (byte)(8 - data.Length % 8);
+            Array.Resize(ref data, data.Length + padding);
             for (byte index = 1; index <= padding; ++index)
-                data[data.Length - (int) index] = padding;
+                data[data.Length - index] = padding;
             int blockIndex;
             for (blockIndex = 1; blockIndex * 8 <= data.Length; ++blockIndex)
             {
@@ -110,14 +110,14 @@ namespace Jallavik.Shared.Common.Crypto
                 Array.Copy(plainBlock, 0, decrypted, (blockIndex - 2) * 8, 8);
             }
             byte padding = decrypted[decrypted.Length - 1];
-            if (padding < (byte) 1 || padding > (byte) 8)
+            if (padding < 1 || padding > 8)
                 return false;
-            for (int index = 0; index < (int) padding; ++index)
+            for (int index = 0; index < padding; ++index)
             {
-                if ((int) decrypted[decrypted.Length - 1 - index] != (int) padding)
+                if (decrypted[decrypted.Length - 1 - index] != padding)
                     return false;
             }
-            Array.Resize(ref decrypted, decrypted.Length - (int) padding);
+            Array.Resize(ref decrypted, decrypted.Length - padding);
             if (decrypted.Length < 20)
                 return false;
             byte[] text = new byte[decrypted.Length - 20];
