@@ -39,24 +39,22 @@ namespace Jallavik.Directory.Dynamics365
         {
             if (token.Length == 0 || dtValidUntil < DateTimeOffset.Now)
             {
-                JObject myjTokenJson = new JObject();
-                myjTokenJson["Instance"] = ReplicatorSettings.AppInstance;
-                myjTokenJson["ApiUrl" ] = ReplicatorSettings.AppUri;
-                myjTokenJson["ClientId"] = ReplicatorSettings.ClientId;
-                myjTokenJson["ClientSecret"] = ReplicatorSettings.ClientSecret;
-                myjTokenJson["Tenant"] = ReplicatorSettings.Tenant;
-                myjTokenJson["Object"] = ReplicatorSettings.AppObject;
+                JObject jTokenJson = new JObject();
+                jTokenJson["Instance"] = ReplicatorSettings.AppInstance;
+                jTokenJson["ApiUrl" ] = ReplicatorSettings.AppUri;
+                jTokenJson["ClientId"] = ReplicatorSettings.ClientId;
+                jTokenJson["ClientSecret"] = ReplicatorSettings.ClientSecret;
+                jTokenJson["Tenant"] = ReplicatorSettings.Tenant;
+                jTokenJson["Object"] = ReplicatorSettings.AppObject;
                 
-                GraphToken myToken = new GraphToken();
-                Int64 nValidUntil = 0;
-                if (myToken.GetToken(myjTokenJson.ToString(), out token, out nValidUntil))
+                GraphToken graphToken = new GraphToken();
+                if (graphToken.GetToken(jTokenJson.ToString(), out token, out Int64 nValidUntil))
                 {
                     dtValidUntil = DateTimeOffset.FromUnixTimeSeconds(nValidUntil).ToLocalTime();
                     dtValidUntil = dtValidUntil.AddSeconds(-10);
                     return true;
                 }
-                String statusMessage = String.Empty;
-                myToken.GetLastError(out statusMessage);
+                graphToken.GetLastError(out String statusMessage);
                 throw new Exception(statusMessage.Length > 0 ? statusMessage : "Failed to get authentication token.");
             }
             return true;
@@ -84,12 +82,12 @@ namespace Jallavik.Directory.Dynamics365
                     }
                 }
             }
-            String sEntitiey = $"{ReplicatorSettings.AppUri}/api/data/{ReplicatorSettings.AppVersion}/{ReplicatorSettings.AppObject}s";
+            String sEntity = $"{ReplicatorSettings.AppUri}/api/data/{ReplicatorSettings.AppVersion}/{ReplicatorSettings.AppObject}s";
             if (ReplicatorSettings.PhotoUse)
             {
-                sEntitiey += "?$select=*,entityimage";
+                sEntity += "?$select=*,entityimage";
             }
-            return sEntitiey;
+            return sEntity;
         }
 
         private String GetNextLink()
@@ -159,8 +157,8 @@ namespace Jallavik.Directory.Dynamics365
             // An empty page (a FetchXml page past an exact multiple of the page size) is the end
             if (_jContacts.Count == 0)
                 return E_RESULT_CODES.E_ACCESSDENIED;
-            JObject myObj = _jContacts.Children<JObject>().ElementAt(nIndex);
-            ppContact = new Dynamics365Contact(myObj);
+            JObject jContact = _jContacts.Children<JObject>().ElementAt(nIndex);
+            ppContact = new Dynamics365Contact(jContact);
             return E_RESULT_CODES.S_OK;
         }
 

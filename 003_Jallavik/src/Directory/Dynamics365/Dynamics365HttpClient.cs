@@ -52,15 +52,15 @@ namespace Jallavik.Directory.Dynamics365
         {
             DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token);
             String sErrorMessage = String.Empty;
-            var myTask = GetAsync(sNextLink);
-            var myTaskReadAsString = myTask.Result.Content.ReadAsStringAsync();
-            myTaskReadAsString.Wait();
-            if (myTask.Result.StatusCode == HttpStatusCode.OK)
+            var responseTask = GetAsync(sNextLink);
+            var contentTask = responseTask.Result.Content.ReadAsStringAsync();
+            contentTask.Wait();
+            if (responseTask.Result.StatusCode == HttpStatusCode.OK)
             {
-                if (myTask.Result.Content.Headers.ContentType.MediaType == "application/json")
+                if (responseTask.Result.Content.Headers.ContentType.MediaType == "application/json")
                 {
                     jContacts = new JArray();
-                    JObject jObject = JsonConvert.DeserializeObject(myTaskReadAsString.Result) as JObject;
+                    JObject jObject = JsonConvert.DeserializeObject(contentTask.Result) as JObject;
                     foreach (var jToken in jObject["value"].ToArray())
                     {
                         jContacts.Add(jToken);
@@ -76,11 +76,11 @@ namespace Jallavik.Directory.Dynamics365
                     }
                     return true;
                 }
-                sErrorMessage = "Unhandled mediatype: " + myTask.Result.Content.Headers.ContentType.MediaType;
+                sErrorMessage = "Unhandled mediatype: " + responseTask.Result.Content.Headers.ContentType.MediaType;
             }
             else
             {
-                sErrorMessage = "Failed Request: " + Environment.NewLine + myTask.Result.RequestMessage.RequestUri?.ToString() + Environment.NewLine + Environment.NewLine + myTask.Result?.ToString();
+                sErrorMessage = "Failed Request: " + Environment.NewLine + responseTask.Result.RequestMessage.RequestUri?.ToString() + Environment.NewLine + Environment.NewLine + responseTask.Result?.ToString();
             }
             throw new Exception(sErrorMessage);
         }
