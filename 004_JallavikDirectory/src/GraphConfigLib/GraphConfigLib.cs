@@ -188,7 +188,7 @@ namespace Jallavik.Directory.GraphConfigLib
                     jsonMailboxList = mbxHandler.ToString();
                     return true;
                 }
-                Console.WriteLine(string.Format("{0} : {1}", resultSt, apiurl.ToString()));
+                Console.WriteLine(string.Format("{0} : {1}", resultSt, apiurl));
             }
             catch(Exception ex)
             {
@@ -212,9 +212,7 @@ namespace Jallavik.Directory.GraphConfigLib
             // $select limits the user properties to the ones the mailbox handler copies into its
             // result.
             var webApiUrl = AppSet.Instance.AppUri + "/" + AppSet.Instance.AppVersion + "/users?$select=id,displayName,mail,userType,accountEnabled,userPrincipalName,assignedLicenses";
-            var tsk = proxy.CallWebApiAndProcessResultASync(webApiUrl, AppSet.Instance.AppToken, mbxHandler.GetMailboxListCallback);
-            await tsk;
-            return tsk.Result;
+            return await proxy.CallWebApiAndProcessResultASync(webApiUrl, AppSet.Instance.AppToken, mbxHandler.GetMailboxListCallback);
         }
 
         /// <summary>
@@ -314,13 +312,13 @@ namespace Jallavik.Directory.GraphConfigLib
 
                 // The token is passed directly here. Further pages use AppSet.AppToken, which Init
                 // has just set to the same value.
-                var resultSt = GetSubfoldersAsync(sbUrl.ToString(), appstoken, fldHandler).GetAwaiter().GetResult();
+                var resultSt = GetSubfoldersAsync(sbUrl, appstoken, fldHandler).GetAwaiter().GetResult();
                 if (resultSt == HttpStatusCode.OK)
                 {
                     jsonSubfolderList = fldHandler.ToString();
                     return true;
                 }
-                Console.WriteLine(string.Format("{0} : {1}", resultSt, sbUrl.ToString()));
+                Console.WriteLine(string.Format("{0} : {1}", resultSt, sbUrl));
             }
             catch (Exception ex)
             {
@@ -350,10 +348,7 @@ namespace Jallavik.Directory.GraphConfigLib
 
             // The handler adds this page's folders and fetches every further page before this task
             // completes.
-            var tsk = proxy.CallWebApiAndProcessResultASync(urlMBox, accesstoken, fldHandler.GetSubfoldersCallback);
-
-            await tsk;
-            return tsk.Result;
+            return await proxy.CallWebApiAndProcessResultASync(urlMBox, accesstoken, fldHandler.GetSubfoldersCallback);
         }
         
         /// <summary>
@@ -407,7 +402,7 @@ namespace Jallavik.Directory.GraphConfigLib
 
                     Credentials = new NetworkCredential(AppSet.Instance.ProxyUsr, AppSet.Instance.ProxyPwd)
                 };
-                Proxy = AppSet.Instance.ProxyUse ? webProxy : Proxy;
+                Proxy = webProxy;
             }
         }
     }
