@@ -23,7 +23,7 @@ namespace EsForceReplicator
             // Null or empty settings leave the list empty and the object name null.
             if ((sXmlSettings != null) && (sXmlSettings.Length > 0))
             {
-                ParseXmlAtributes(sXmlSettings);
+                ParseXmlAttributes(sXmlSettings);
             }
         }
 
@@ -61,7 +61,7 @@ namespace EsForceReplicator
         /// Reads every element in document order; a later Object element replaces an earlier object
         /// name, and each Attribute element appends one field name.
         /// </summary>
-        void ParseXmlAtributes(String sXmlAttributes)
+        void ParseXmlAttributes(String sXmlAttributes)
         {
             this.Clear();
             using (XmlReader reader = XmlReader.Create(new StringReader(sXmlAttributes)))

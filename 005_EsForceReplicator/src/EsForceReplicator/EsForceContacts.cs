@@ -47,7 +47,7 @@ namespace EsForceReplicator
         {
             // After the last page GetNextPage returns null, and every later call then returns
             // null.
-            if (_arrItems != null && ++_iCurrentIndex >= _arrItems.Count())
+            if (_arrItems != null && ++_iCurrentIndex >= _arrItems.Length)
             {
                 _arrItems = _sForceClient.GetNextPage();
                 _iCurrentIndex = 0;
@@ -64,7 +64,7 @@ namespace EsForceReplicator
         /// </summary>
         public int Count
         {
-            get { return _arrItems.Count(); }
+            get { return _arrItems.Length; }
         }
 
         public IEnumerator GetEnumerator()

@@ -16,7 +16,7 @@ namespace EsForceReplicator
                 var bypass = (EsForceSettings.ProxyByP.Length > 0) ? EsForceSettings.ProxyByP.Split(';') : new string[] {};
                 var proxyObj = new System.Net.WebProxy
                 {
-                    Address = new Uri(@EsForceSettings.ProxySvr),
+                    Address = new Uri(EsForceSettings.ProxySvr),
                     BypassProxyOnLocal = false,
                     UseDefaultCredentials = false, 
                     BypassList = bypass,

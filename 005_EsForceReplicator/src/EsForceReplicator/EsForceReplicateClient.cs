@@ -148,9 +148,9 @@ namespace EsForceReplicator
             try
             {
                 _LoginTime = DateTime.Now;
-                _binding.Url = @sURL;
+                _binding.Url = sURL;
                 _binding.SessionHeaderValue = new SessionHeader();
-                _binding.SessionHeaderValue.sessionId = @sid;
+                _binding.SessionHeaderValue.sessionId = sid;
                 _sessionId = sid;
                 _serverURL = sURL;
             }
@@ -199,8 +199,7 @@ namespace EsForceReplicator
             //early bound describe
             try
             {
-                DescribeSObjectResult describeSObjectResult = _binding.describeSObject(entity);
-                return describeSObjectResult;
+                return _binding.describeSObject(entity);
             }
             catch (Exception e)
             {

@@ -104,12 +104,12 @@ namespace EsForceReplicator
         /// Loads settings and the field list, signs in and runs the query; errors become eFAILED
         /// instead of exceptions, and an empty field list gives eFALSE.
         /// </summary>
-        public E_RESULT_CODES OpenSourceDatabase(string sParam0, string sParam1)
+        public E_RESULT_CODES OpenSourceDatabase(string sXmlSettings, string sXmlAttributes)
         {
             try
             {
-                EsForceSettings.Init(sParam0);
-                EsForceAttributes attr = new EsForceAttributes(sParam1);
+                EsForceSettings.Init(sXmlSettings);
+                EsForceAttributes attr = new EsForceAttributes(sXmlAttributes);
                 if(attr.Count == 0)
                 {
                   ENLogger.Trace(LogLevel.Error,"No attributes specified for object.");
@@ -235,7 +235,7 @@ namespace EsForceReplicator
         /// </summary>
         public void SetProxy(int bUse, string sSrv, string sByP, string sUsr, string sPwd)
         {
-            EsForceSettings.ProxyUse = (bUse == 0) ? false : true;
+            EsForceSettings.ProxyUse = bUse != 0;
             EsForceSettings.ProxySvr = sSrv;
             EsForceSettings.ProxyByP = sByP;
             EsForceSettings.ProxyUsr = sUsr;
