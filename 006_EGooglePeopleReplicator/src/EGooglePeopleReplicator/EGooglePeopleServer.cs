@@ -73,7 +73,7 @@ namespace EGooglePeopleReplicator
             }
         }
 
-        public E_RESULT_CODES OpenSourceDatabase(string bParam0, string bParam1)
+        public E_RESULT_CODES OpenSourceDatabase(string sClientId, string sXmlUserPass)
         {
             try
             {
@@ -85,7 +85,7 @@ namespace EGooglePeopleReplicator
                 EGooglePeopleLog.LastError = string.Empty;
                 SendProgressInfo(0, 0, nameof(OpenSourceDatabase));
 
-                if (!EGooglePeopleSettings.InitSettings(bParam0, bParam1))
+                if (!EGooglePeopleSettings.InitSettings(sClientId, sXmlUserPass))
                 {
                     EGooglePeopleLog.LastError = "Failed to read xml settings!";
                     return E_RESULT_CODES.eFAILED;
@@ -116,7 +116,7 @@ namespace EGooglePeopleReplicator
                 using (var cancelEvent = new EventWaitHandle(false, EventResetMode.ManualReset, GetCancelEventName()))
                 {
                     cancelEvent.Reset();
-                    Task authTask = Task.Run(() => InitAsync(
+                    Task authTask = Task.Run(() => Init(
                         EGooglePeopleSettings.client_id,
                         EGooglePeopleSettings.client_secret,
                         EGooglePeopleSettings.client_user,
@@ -255,7 +255,7 @@ namespace EGooglePeopleReplicator
 
         }
 
-        internal void InitAsync(string client_id, string client_secret, string client_user, CancellationToken cancelToken)
+        internal void Init(string client_id, string client_secret, string client_user, CancellationToken cancelToken)
         {
             List<string> scopes = new List<string>(2)
             {

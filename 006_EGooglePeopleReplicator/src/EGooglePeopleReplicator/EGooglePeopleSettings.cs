@@ -9,11 +9,6 @@ namespace EGooglePeopleReplicator
     {
         private static XmlDocument xmlDoc = new XmlDocument();
 
-        private static string _client_id;
-        private static string _client_user;
-        private static string _client_secret;
-        private static string _authstore_archive;
-
         //https://people.googleapis.com/v1/people/me
         //https://people.googleapis.com/v1/people/me?personFields=addresses%2CageRanges%2Cbiographies%2Cbirthdays%2CcalendarUrls%2CclientData%2CcoverPhotos%2CemailAddresses%2Cevents%2CexternalIds%2Cgenders%2CimClients%2Cinterests%2Clocales%2Clocations%2Cmemberships%2Cmetadata%2CmiscKeywords%2Cnames%2Cnicknames%2Coccupations%2Corganizations%2CphoneNumbers%2Cphotos%2Crelations%2CsipAddresses%2Cskills%2Curls%2CuserDefined
 
@@ -77,13 +72,13 @@ namespace EGooglePeopleReplicator
 
         public static string ProxyPwd { get; set; }
 
-        public static string client_id { get => _client_id; private set => _client_id = value; }
+        public static string client_id { get; private set; }
 
-        public static string client_user { get => _client_user; private set => _client_user = value; }
+        public static string client_user { get; private set; }
 
-        public static string client_secret { get => _client_secret; private set => _client_secret = value; }
+        public static string client_secret { get; private set; }
 
-        public static string authstore_archive { get => _authstore_archive; private set => _authstore_archive = value; }
+        public static string authstore_archive { get; private set; }
 
         public static bool InitSettings(string sClientId, string sXmlUserPass)
         {

@@ -10,12 +10,12 @@ namespace Jallavik.Shared.Common.Crypto
 
         private byte CRYPTOPP_GET_BYTE_AS_BYTE(uint x, int y)
         {
-            return (byte)((byte)(x >> 8 * y) & 0xFFu);
+            return (byte)(x >> 8 * y);
         }
 
         private CipherDir ReverseCipherDir(CipherDir dir)
         {
-            if (dir != 0)
+            if (dir != CipherDir.ENCRYPTION)
             {
                 return CipherDir.ENCRYPTION;
             }
