@@ -76,11 +76,8 @@ namespace Jallavik.Directory.Domino
         {
             try
             {
-                // This list is replaced by the out argument of GetApiNames; it only gives the
-                // variable a value.
-                List<String> result = new List<string>();
                 /* Get Api Names (1-n values) */
-                if (EDominoDrapi.GetApiNames(out result))
+                if (EDominoDrapi.GetApiNames(out List<string> result))
                 {
                     values = result.ToArray();
                     return true;
@@ -112,9 +109,8 @@ namespace Jallavik.Directory.Domino
 
             try
             {
-                List<String> result = new List<string>();
                 /* Get Views (1-n values) */
-                if (EDominoDrapi.GetViews(out result))
+                if (EDominoDrapi.GetViews(out List<string> result))
                 {
                     values = result.ToArray();
                     return true;
@@ -146,9 +142,8 @@ namespace Jallavik.Directory.Domino
 
             try
             {
-                Dictionary<string, string> result = new Dictionary<string, string>();
                 /* Get Fields (1-n values) */
-                if (EDominoDrapi.GetFields(out result))
+                if (EDominoDrapi.GetFields(out Dictionary<string, string> result))
                 {
                     // "@index" and "@unid" are added when the server omits them, so a mapping can
                     // always pick the row index and document id.
@@ -211,9 +206,8 @@ namespace Jallavik.Directory.Domino
 
             try
             {
-                List<String> result = new List<string>();
                 /* Get Api Names (1-n values) */
-                if (EDominoDrapi.GetApiNames(out result))
+                if (EDominoDrapi.GetApiNames(out List<string> result))
                 {
                     foreach (var item in result)
                     {
@@ -238,9 +232,8 @@ namespace Jallavik.Directory.Domino
 
             try
             {
-                List<String> result = new List<string>();
                 /* Get Views (1-n values) */
-                if (EDominoDrapi.GetViews(out result))
+                if (EDominoDrapi.GetViews(out List<string> result))
                 {
                     foreach (var item in result)
                     {
@@ -266,9 +259,8 @@ namespace Jallavik.Directory.Domino
 
             try
             {
-                Dictionary<string, string> result = new Dictionary<string, string>();
                 /* Get Fields (1-n values) */
-                if (EDominoDrapi.GetFields(out result))
+                if (EDominoDrapi.GetFields(out Dictionary<string, string> result))
                 {
                     if (!result.TryGetValue("@index", out var _))
                         result["@index"] = "@index";

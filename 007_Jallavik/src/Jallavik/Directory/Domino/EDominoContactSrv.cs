@@ -139,7 +139,7 @@ namespace Jallavik.Directory.Domino
 
             // separate multiple settings via  ;
 
-            var sByPassArray = sByP.Length > 0 ? sByP.Split(';') : new string[0];//  
+            var sByPassArray = sByP.Length > 0 ? sByP.Split(';') : new string[0];
             // This sets the process-wide default proxy used by WebRequest, affecting every later
             // request in the process, not just this connector.
             var pProxy = new WebProxy()

@@ -1,4 +1,3 @@
-using Jallavik.Directory.Domino;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

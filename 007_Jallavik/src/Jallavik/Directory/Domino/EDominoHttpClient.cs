@@ -15,7 +15,7 @@ namespace Jallavik.Directory.Domino
             {
                 var pCredentials = new System.Net.NetworkCredential(EDominoSettings.ProxyUsr, EDominoSettings.ProxyPwd);
                 // ProxyByP must not be null; an empty string means no bypass entries.
-                var sByPassArray = EDominoSettings.ProxyByP.Length > 0 ? EDominoSettings.ProxyByP.Split(';') : new string[0];//  
+                var sByPassArray = EDominoSettings.ProxyByP.Length > 0 ? EDominoSettings.ProxyByP.Split(';') : new string[0];
                 var pProxy = new System.Net.WebProxy()
                 {
                     Address = new Uri(EDominoSettings.ProxySvr),

@@ -16,8 +16,6 @@ namespace Jallavik.Directory.Domino
         static readonly MemoryTarget _memoryTarget;
         static EDominoLogger()
         {
-            _logger = LogManager.GetLogger(typeof(EDominoContactSrv).FullName);
-            _memoryTarget = null;
             // add memorytarget rule for error calls only, as long as eContact dll is used in COM we need this. As default configuration 
             // is already set by the consuming host application we'll merge here with that settings
             // nlog logging configuration 

@@ -95,9 +95,8 @@ namespace Jallavik.Directory.Domino
             get
             {
                 string sValue = GetValue("bulksize");
-                int nValue = BULKSIZE_DEFAULT;
                 /* test on parse error or subnull, revert to default*/
-                if (!int.TryParse(sValue, out nValue) || nValue <= 0)
+                if (!int.TryParse(sValue, out int nValue) || nValue <= 0)
                     return BULKSIZE_DEFAULT;
                 return nValue;
             }
