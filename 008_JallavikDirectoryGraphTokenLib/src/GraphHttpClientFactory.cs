@@ -21,13 +21,13 @@ namespace Jallavik.Directory.GraphTokenLib
             {
                 // ProxySvr and ProxyByP must be non-null when ProxyUse is set. "a;b" gives two
                 // bypass entries and an empty string gives none.
-                string[] aa = AppSet.Instance.ProxyByP!.Length > 0 ? AppSet.Instance.ProxyByP!.Split(';') : new string[0];
+                string[] bypassList = AppSet.Instance.ProxyByP!.Length > 0 ? AppSet.Instance.ProxyByP!.Split(';') : new string[0];
                 _proxy = new WebProxy()
                 {
                     Address = new Uri(AppSet.Instance.ProxySvr!),
                     BypassProxyOnLocal = false,
                     UseDefaultCredentials = false,
-                    BypassList = aa,
+                    BypassList = bypassList,
                     Credentials = new NetworkCredential(AppSet.Instance.ProxyUsr, AppSet.Instance.ProxyPwd)
                 };
             }
@@ -36,13 +36,13 @@ namespace Jallavik.Directory.GraphTokenLib
         {
             if (_proxy != null)
             {
-                HttpClientHandler aa = new HttpClientHandler()
+                HttpClientHandler handler = new HttpClientHandler()
                 {
                     Proxy = _proxy,
                     UseProxy = true,
                 };
 
-                return new HttpClient(aa);
+                return new HttpClient(handler);
             }
             else
             {

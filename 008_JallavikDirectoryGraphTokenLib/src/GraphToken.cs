@@ -49,7 +49,7 @@ namespace Jallavik.Directory.GraphTokenLib
             try
             {
                 // Blocks the COM caller until the token request finishes.
-                RunAsyncX(appsettings).GetAwaiter().GetResult();
+                AcquireTokenAsync(appsettings).GetAwaiter().GetResult();
                 if (AccessToken.Length > 0)
                 {
                     token = AccessToken;
@@ -81,7 +81,7 @@ namespace Jallavik.Directory.GraphTokenLib
 
 
 
-        private async Task RunAsyncX(string appsettings)
+        private async Task AcquireTokenAsync(string appsettings)
         {
             // Instance, ApiUrl, ClientId, ClientSecret and Tenant must be present, even when a
             // certificate is used. A missing key throws and ends in GetToken's catch.
@@ -159,7 +159,7 @@ namespace Jallavik.Directory.GraphTokenLib
                 LastError += Environment.NewLine;
                 LastError += "Invalid scope. The scope has to be of the form 'https://resourceurl/.default'";
                 LastError += Environment.NewLine;
-                LastError += ex.Message.ToString();
+                LastError += ex.Message;
             }
         }
 
@@ -209,7 +209,7 @@ namespace Jallavik.Directory.GraphTokenLib
             apps.ProxySvr = sSrv;
             apps.ProxyByP = sByP;
             apps.ProxyUsr = sUsr;
-            apps.ProxyPwd = sPwd; ;
+            apps.ProxyPwd = sPwd;
         }
     }
 }
