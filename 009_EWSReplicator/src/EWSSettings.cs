@@ -51,7 +51,7 @@ namespace EWSReplicator
                 // turns it off.
                 if (int.TryParse(sub, out tmp))
                 {
-                    Subtree = (tmp == 0) ? false : true;
+                    Subtree = tmp != 0;
                 }
                 else
                 {
@@ -59,7 +59,6 @@ namespace EWSReplicator
                 }
                 EmailAddress = GetInnerText(xmlDoc, "/authentication/username");
                 SecProtoType = GetSecurityType(GetInnerText(xmlDoc, "/authentication/SecProtoType"));
-                url = GetInnerText(xmlDoc, "/authentication/password");
                 string pswd = GetInnerText(xmlDoc, "/authentication/password");
                 string pwdDec = pswd;
                 // A leading '$' marks a protected password that has to be decrypted with the
@@ -98,7 +97,7 @@ namespace EWSReplicator
                 string sshow = GetInnerText(xmlDoc, "/authentication/logging/@showhidden");
                 if (int.TryParse(sshow, out tmp))
                 {
-                    ShowHiddenFolders = (tmp == 0) ? false : true;
+                    ShowHiddenFolders = tmp != 0;
                 }
                 else
                 {
