@@ -5,16 +5,16 @@ internal static class NLogExt
 {
     public static void SetLogfileName(string sNameTgt, string sNameNew)
     {
-        FileTarget lTarget = LogManager.Configuration?.FindTargetByName<FileTarget>(sNameTgt);
+        FileTarget fileTarget = LogManager.Configuration?.FindTargetByName<FileTarget>(sNameTgt);
 
-        string ls = lTarget?.FileName.ToString();
+        string sFileName = fileTarget?.FileName.ToString();
         // Nothing changes when the target is missing, there is no configuration, or the path is
         // empty.
-        if (!string.IsNullOrEmpty(ls))
+        if (!string.IsNullOrEmpty(sFileName))
         {
             // Every occurrence of the target name inside the path is replaced, not only the file
             // part.
-            lTarget.FileName = ls.Replace(sNameTgt, sNameNew);
+            fileTarget.FileName = sFileName.Replace(sNameTgt, sNameNew);
 
             // Loggers that already exist keep the old path until the configuration is pushed to
             // them again.

@@ -41,12 +41,6 @@ namespace MSCRMCustomerLib
             // This setting applies to the whole process, so every later HTTPS connection in the
             // application is affected.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
-
-            _discoveryServiceAddress = "";
-            _organizationUniqueName = "";
-            _userName = "";
-            _password = "";
-            _domain = "";
         }
 
         /// <summary>
