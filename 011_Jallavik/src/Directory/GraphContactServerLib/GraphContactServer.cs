@@ -11,7 +11,6 @@ using System.Collections.Generic;
 
 using System.Net;
 using System.Runtime.InteropServices;
-using static Jallavik.Directory.GraphContactServerLib.GraphContactServer;
 
 ///////////////////////////////////////////////////////////////////////////////////
 // 
@@ -93,9 +92,8 @@ namespace Jallavik.Directory.GraphContactServerLib
           { "Tenant", AppSetSrv.Instance.Tenant}
         };
 
-        string atoken = string.Empty;
         // Without a token nothing can be read: the open fails with the token's error
-        if (!token.GetToken(ojson.ToString(), out atoken))
+        if (!token.GetToken(ojson.ToString(), out string atoken))
         {
           token.GetLastError(out _LastError);
           return E_RESULT_CODES.eFAILED;

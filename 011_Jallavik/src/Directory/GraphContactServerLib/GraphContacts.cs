@@ -19,7 +19,7 @@ namespace Jallavik.Directory.GraphContactServerLib
         private string _NextLink = String.Empty;
         private JArray _jContacts;
         private Hashtable _Photos;
-        private string pageSize;
+        private string topQuery;
         private Int32 _idxContact;
         private Int32 _idxFolder;
 
@@ -31,7 +31,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             // Built once per instance, so a changed PageSize setting takes effect only for
             // GraphContacts objects created afterwards. "%24" is the URL-encoded "$", which gives
             // "?$top=N" for the folder URLs.
-            pageSize = String.Format("?%24top={0}", AppSetSrv.Instance.PageSize);
+            topQuery = String.Format("?%24top={0}", AppSetSrv.Instance.PageSize);
         }
         #endregion
 
@@ -44,12 +44,7 @@ namespace Jallavik.Directory.GraphContactServerLib
         /// </summary>
         internal string GetContactPhoto(JObject jContact)
         {
-            string photo = null;
-            JToken jId = jContact["id"];
-            photo = (string) _Photos[jId.ToString()];
-            if (photo != null)
-                return photo;
-            return null;
+            return (string)_Photos[jContact["id"].ToString()];
         }
 
         /// <summary>
@@ -75,7 +70,7 @@ namespace Jallavik.Directory.GraphContactServerLib
                 };
                 apiCaller = new ProtectedApiCallHelper(new HttpClient(new HttpClientHandler()
                 {
-                    Proxy = (AppSetSrv.Instance.ProxyUse) ? proxy : null,
+                    Proxy = proxy,
                     UseProxy = true
                 }), webApiUrl);
             }
@@ -205,9 +200,9 @@ namespace Jallavik.Directory.GraphContactServerLib
                 // A folder entry whose key equals its value stands for the default contacts
                 // collection. Otherwise the value is used as the contact folder id in the path.
                 if (id == displayName)   // is it the contacts folder?
-                    webApiUrl = AppSetSrv.Instance.AppUri + "/" + AppSetSrv.Instance.AppVersion + "/users/" + id + "/contacts" + pageSize;
+                    webApiUrl = AppSetSrv.Instance.AppUri + "/" + AppSetSrv.Instance.AppVersion + "/users/" + id + "/contacts" + topQuery;
                 else
-                    webApiUrl = AppSetSrv.Instance.AppUri + "/" + AppSetSrv.Instance.AppVersion + "/users/" + id + "/contactFolders/" + displayName + "/contacts" + pageSize;
+                    webApiUrl = AppSetSrv.Instance.AppUri + "/" + AppSetSrv.Instance.AppVersion + "/users/" + id + "/contactFolders/" + displayName + "/contacts" + topQuery;
             }
             if (AppSetSrv.Instance.Schema.Count > 0)
             {

@@ -21,11 +21,11 @@ namespace Jallavik.Directory.GraphContactServerLib
     {
         public ProtectedApiCallHelper(HttpClient httpClient, string sUrl)
         {
-            HCL = httpClient;
+            HttpClient = httpClient;
             WebUrl = sUrl;
         }
 
-        protected HttpClient HCL { get; private set; }
+        protected HttpClient HttpClient { get; private set; }
         protected string WebUrl { get; private set; }
 
         /// <summary>
@@ -39,9 +39,9 @@ namespace Jallavik.Directory.GraphContactServerLib
             {
                 return false;
             }
-            var headers = HCL.DefaultRequestHeaders;
+            var headers = HttpClient.DefaultRequestHeaders;
             if ((headers.Accept == null) || (headers.Accept.Any(m => m.MediaType == "application/json") == false))
-                HCL.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             headers.Authorization = new AuthenticationHeaderValue("bearer", accessToken);
             return true;
         }
@@ -60,7 +60,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             WebUrl = AppSetSrv.Instance.AppUri + "/" + AppSetSrv.Instance.AppVersion + "/$batch";
             HttpContent httpCont = new StringContent(sJsonData, Encoding.UTF8, "application/json");
 
-            HttpResponseMessage response = await HCL.PostAsync(WebUrl, httpCont);
+            HttpResponseMessage response = await HttpClient.PostAsync(WebUrl, httpCont);
 
             if (response.IsSuccessStatusCode)
             {
@@ -93,7 +93,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             if (!AddHeaders(accessToken))
                 return HttpStatusCode.Unused;
 
-            HttpResponseMessage response = await HCL.GetAsync(WebUrl);
+            HttpResponseMessage response = await HttpClient.GetAsync(WebUrl);
 
             if (response.IsSuccessStatusCode)
             {

@@ -19,19 +19,19 @@ namespace Jallavik.Shared.Common.Crypto
     /// <param name="iterations">number of hash iterations</param>
     public static void Mash(byte[] byin, ref byte[] byout, int iterations)
     {
-      if (BytePrecision((Int32)byout.Length) > 2)
+      if (BytePrecision(byout.Length) > 2)
         throw new Exception("Mash: output legnth too large");
 
       // Mash the input string down to the size of a SHA-1 digest
       int shalen = 20;
-      int n = RoundUpToMultipleOf((Int32)byout.Length, shalen);
+      int n = RoundUpToMultipleOf(byout.Length, shalen);
       byte[] k = new byte[n];
       byte[] m = new byte[n * 5];
       byte[] key = new byte[n];
       using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
 
       // i indicates the roll of dci* (see below)
-      for (int i = 0; i < (Int32)byout.Length; i += shalen)
+      for (int i = 0; i < byout.Length; i += shalen)
       {
         // c contains the count of the hashes which have been produced so far 
         m[0] = (byte)(i >> 8);
@@ -42,7 +42,7 @@ namespace Jallavik.Shared.Common.Crypto
           m[j + 2] = byin[j];
         byte[] mash = sha.ComputeHash(m, 0, 2 + byin.Length);
 
-        for (int j = 0; j < (Int32)mash.Length; j++)
+        for (int j = 0; j < mash.Length; j++)
           key[i + j] = mash[j];
       }
 
@@ -67,7 +67,7 @@ namespace Jallavik.Shared.Common.Crypto
       }
 
       // s[:n] is the n-byte sequence of pseudo-random key bits.
-      for (int j = 0; j < (Int32)byout.Length; j++)
+      for (int j = 0; j < byout.Length; j++)
         byout[j] = key[j];
     } // end Mash
 
@@ -116,7 +116,7 @@ namespace Jallavik.Shared.Common.Crypto
     /// <returns>a mod 2^n, swift modulo</returns>
     public static int ModPowerOf2(Int32 a, Int32 b)
     {
-      return (Int32)(a & (b - 1));
+      return a & (b - 1);
     }
 
 
@@ -129,9 +129,9 @@ namespace Jallavik.Shared.Common.Crypto
     public static int RoundDownToMultipleOf(int n, int m)
     {
       if (IsPowerOf2(m))
-        return (Int32)(n - ModPowerOf2(n, m));
+        return n - ModPowerOf2(n, m);
       else
-        return (Int32)(n - (n % m));
+        return n - (n % m);
     }
 
 
@@ -176,7 +176,7 @@ namespace Jallavik.Shared.Common.Crypto
         sbIn[i + passphrase.Length] = salt[i];
 
       byte[] byKeyIV = new byte[24];
-      ECryptoHelper.Mash(sbIn, ref byKeyIV, 200);
+      Mash(sbIn, ref byKeyIV, 200);
       for (int i = 0; i < 16; i++)
         key[i] = byKeyIV[i];
 

@@ -58,7 +58,7 @@ namespace Jallavik.Shared.Common.Crypto
     /// </summary>
     void KeyInnerHash()
     {
-      byte[] initVector = ECryptoHelper.CopyBytes(this.m_buf, AccessIpad, (Int32)Blocksize);
+      byte[] initVector = ECryptoHelper.CopyBytes(this.m_buf, AccessIpad, Blocksize);
       this.m_hash.Update(initVector);
       this.m_innerHashKeyed = true;
     } // end KeyInnerHash 
@@ -87,11 +87,11 @@ namespace Jallavik.Shared.Common.Crypto
         this.KeyInnerHash();
       byte[] hash = this.m_hash.Final();
       ECryptoHelper.CopyBytes(hash, 0, hash.Length, ref this.m_buf, AccessInnerHash);
-      System.Array.Resize<Byte>(ref hash, (Int32)Blocksize);
-      ECryptoHelper.CopyBytes(this.m_buf, AccessOpad, (Int32)Blocksize, ref hash, 0);
+      Array.Resize(ref hash, Blocksize);
+      ECryptoHelper.CopyBytes(this.m_buf, AccessOpad, Blocksize, ref hash, 0);
       this.m_hash.Update(hash);
-      System.Array.Resize<Byte>(ref hash, (Int32)Digestsize);
-      ECryptoHelper.CopyBytes(this.m_buf, AccessInnerHash, (Int32)Digestsize, ref hash, 0);
+      Array.Resize(ref hash, Digestsize);
+      ECryptoHelper.CopyBytes(this.m_buf, AccessInnerHash, Digestsize, ref hash, 0);
       this.m_hash.Update(hash);
       hash = this.m_hash.TruncatedFinal(iSize);
       this.m_innerHashKeyed = false;

@@ -87,9 +87,8 @@ namespace Jallavik.Directory.GraphContactServerLib
             this.Recurse = oSettings.XPathSelectElement("//Recurse").Value == "1";
 
             // FilterStatus is optional (a name or number of eFilterStatus); without it no filter applies.
-            eFilterStatus filterStatus;
             XElement oFilter = oSettings.XPathSelectElement("//FilterStatus");
-            this.FilterStatus = oFilter != null && Enum.TryParse(oFilter.Value, out filterStatus) ? filterStatus : eFilterStatus.NoFilter;
+            this.FilterStatus = oFilter != null && Enum.TryParse(oFilter.Value, out eFilterStatus filterStatus) ? filterStatus : eFilterStatus.NoFilter;
 
             // With SelectUsers on, photos are always off and PhotoUse is not read.
             if (SelectUsers)
@@ -126,8 +125,7 @@ namespace Jallavik.Directory.GraphContactServerLib
             // The token is requested after the other settings are set, so on failure Init returns
             // false with those settings kept and AppToken, Folders and Schema unchanged.
             GraphToken gt = new GraphToken();
-            var token = string.Empty;
-            if (!gt.GetToken(oSec.ToString(), out token))
+            if (!gt.GetToken(oSec.ToString(), out string token))
             {
                 return (false);
             }
@@ -142,7 +140,7 @@ namespace Jallavik.Directory.GraphContactServerLib
                 var folder = f.Attribute("folder")?.Value;
                 if (user != null && folder != null)
                 {
-                    this.Folders.Add(new KeyValuePair<string, string>(user.ToString(), folder.ToString()));
+                    this.Folders.Add(new KeyValuePair<string, string>(user, folder));
                 }
             }
 
