@@ -10,8 +10,6 @@ namespace LyncExtension
 {
     public partial class Page : UserControl
     {
-        private string _appData = string.Empty;
-
         public Page()
         {
             InitializeComponent();
@@ -52,12 +50,9 @@ namespace LyncExtension
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
 
-            bool isDataNotCorrect = false;
-            string addUrl = string.Empty; string participantUri = string.Empty; string url = string.Empty;
+            string participantUri = string.Empty; string url = string.Empty;
             try
             {
-
-                string baseUrl = HtmlPage.Document.DocumentUri.ToString();
                 Microsoft.Lync.Model.Conversation.Conversation conversation = null;
                 try
                 {
@@ -66,10 +61,8 @@ namespace LyncExtension
                     conversation = LyncClient.GetHostingConversation() as Microsoft.Lync.Model.Conversation.Conversation;
                     participantUri = ((Contact)conversation.Properties[ConversationProperty.Inviter]).Uri;                    
                 }
-                catch (Exception ce)
+                catch (Exception)
                 {
-                    string ex = "Error in get participant from Lync " + ce.Message;
-                    isDataNotCorrect = true;
                     lblInfo.Visibility = Visibility.Visible;
                     return;
                 }
@@ -81,15 +74,15 @@ namespace LyncExtension
                 {                    
                     // Only sip: and tel: prefixes add a search parameter. A non-empty URI shorter
                     // than four characters throws into the outer catch.
-                    string bufUri = participantUri.Substring(0, 4);
+                    string uriScheme = participantUri.Substring(0, 4);
 
-                    if (bufUri == "sip:")
+                    if (uriScheme == "sip:")
                     {
-                        string[] pattern1 = participantUri.Split(new char[] { '@' });
-                        if (pattern1[pattern1.Length - 1].ToLower() == "nomail")
+                        string[] uriParts = participantUri.Split(new char[] { '@' });
+                        if (uriParts[uriParts.Length - 1].ToLower() == "nomail")
                         {
                             // Example: "sip:4912345_2@nomail" gives "searchNumber=+4912345".
-                            string num = pattern1[0].Substring(4).Split(new char[]{'_'})[0];
+                            string num = uriParts[0].Substring(4).Split(new char[]{'_'})[0];
                             url += "searchNumber=+" + num;
                         }
                         else
@@ -98,7 +91,7 @@ namespace LyncExtension
                             url += "orf=" + participantUri + "|28|31";
                         }                        
                     }
-                    if (bufUri == "tel:")
+                    if (uriScheme == "tel:")
                     {
                         url += "searchNumber=" + participantUri.Substring(4);
                     }
@@ -107,25 +100,20 @@ namespace LyncExtension
 
                 IDictionary<string, string> qsDictionary = HtmlPage.Document.QueryString;
                 // Defaults to 7 when the hosting page's query has no lang.
-                string _language = "7";
+                string language = "7";
                 if (qsDictionary.ContainsKey("lang"))
                 {
-                    _language = Uri.EscapeDataString(qsDictionary["lang"]);
+                    language = Uri.EscapeDataString(qsDictionary["lang"]);
                 }
                 //Add other params
-                string sitePath = addUrl + "&s=0&lang=" + _language + "&view=3" + GetInfoForUrl(conversation);
+                string sitePath = "&s=0&lang=" + language + "&view=3" + GetInfoForUrl(conversation);
                 url += sitePath;
                 lblInfo.Content = url;
                 //Redirect to correct UI
-                if (!isDataNotCorrect)
-                {
-                    HtmlPage.Window.Navigate(new Uri(url),"_self");
-                }                
+                HtmlPage.Window.Navigate(new Uri(url),"_self");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = "Error make URI [" + url + "]" + ex.Message;                
-                isDataNotCorrect = true;
                 lblInfo.Visibility = Visibility.Visible;
             }
         }
